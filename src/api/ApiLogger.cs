@@ -24,6 +24,10 @@ namespace com.calvidor.safe.tcplink.api
         internal const int LOG_LEVEL_WARN = 3;
         internal const int LOG_LEVEL_ERROR = 4;
         internal const int LOG_LEVEL_FATAL = 5;
+        internal const int LOG = LOG_LEVEL_INFO;
+        internal const int DEBUG = LOG_LEVEL_DEBUG;
+        internal const int WARN = LOG_LEVEL_WARN;
+        internal const int FATAL = LOG_LEVEL_FATAL;
 
         private String mFileName = null;
         private StreamWriter mFileWriter = null;

@@ -42,7 +42,7 @@ namespace com.calvidor.safe.tcplink.api
 			RMCrypto.Key = SALT_ARY;
 			RMCrypto.IV = IV_ARY;
 			RMCrypto.Mode = CipherMode.CBC;
-			RMCrypto.Padding = PaddingMode.Zeros;
+			RMCrypto.Padding = PaddingMode.PKCS7;
 			
 			ICryptoTransform decryptor = RMCrypto.CreateDecryptor();
 			return decryptor.TransformFinalBlock(data, 0, data.Length);

@@ -33,6 +33,14 @@ namespace com.calvidor.safe.tcplink.api
         public const int ERR_RECV_QMSG_TIMEOUT = 63101;
         public const int ERR_INVALID_QNAME = 63100;
         public const int ERR_DESTINATION_NODE_NOT_EXISTED = 63012;
+        public const int SAFEAPI_ALREADY_CONNECTED = ERR_ALREADY_CONNECTED;
+        public const int SAFEAPI_NOT_CONNECTED = ERR_CLIENT_NOT_CONNECTED;
+        public const int SAFEAPI_TIMEOUT = ERR_CLIENT_REQUEST_TIMEOUT;
+        public const int SAFEAPI_CONN_RESET = ERR_CONNECTION_RESET;
+        public const int SAFEAPI_PUSH_LSR_EXIST = ERR_PUSH_MESSAGE_LISTENER_ALREADY_EXIST;
+        public const int SAFEAPI_ASYNC_LSR_EXIST = ERR_ASYNC_MESSAGE_LISTENER_ALREADY_EXIST;
+        public const int SAFEAPI_NO_PUSH_LSR = ERR_PUSH_MESSAGE_LISTENER_NOT_SET;
+        public const int SAFEAPI_INVALID_PRIORITY = ERR_INVALID_PRIORITY;
         private int mReasonCode = 0;
         public SafeTcpLinkApiException(string errorMessage) : base(errorMessage)
         {

@@ -69,6 +69,21 @@ namespace com.calvidor.safe.tcplink.api.buf
         /// </summary>
         protected const byte BUF_TYPE_INT_BYTES = 0x0E;
 
+        protected const byte BUF_T_UNKNOWN = BUF_TYPE_BYTE_NONE;
+        protected const byte BUF_T_BOOLEAN = BUF_TYPE_BOOLEAN;
+        protected const byte BUF_T_BYTE = BUF_TYPE_BYTE;
+        protected const byte BUF_T_CHAR = BUF_TYPE_CHAR;
+        protected const byte BUF_T_DOUBLE = BUF_TYPE_DOUBLE;
+        protected const byte BUF_T_FLOAT = BUF_TYPE_FLOAT;
+        protected const byte BUF_T_SHORT = BUF_TYPE_SHORT;
+        protected const byte BUF_T_INT = BUF_TYPE_INT;
+        protected const byte BUF_T_LONG = BUF_TYPE_LONG;
+        protected const byte BUF_T_SHORTSTRING = BUF_TYPE_SHORT_STR;
+        protected const byte BUF_T_STRING = BUF_TYPE_STR;
+        protected const byte BUF_T_LONGSTRING = BUF_TYPE_LONG_STR;
+        protected const byte BUF_T_BYTES = BUF_TYPE_SHORT_BYTES;
+        protected const byte BUF_T_LONGBYTES = BUF_TYPE_INT_BYTES;
+
         /// <summary>
         /// 表示 short 整數資料型態長度為 2 個位元組（bytes）的常數
         /// </summary>

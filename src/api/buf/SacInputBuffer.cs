@@ -249,7 +249,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 				throw new System.IO.IOException("Inconsistent data type read: type=" + BUF_TYPE_DESCRIPTION[b]);
             
 			byte[] c1 = mBinReader.ReadBytes(2);
-			int l = SafeTcpLinkUtils.convert2ByteToInt(c1);
+			int l = (short) SafeTcpLinkUtils.convert2ByteToInt(c1);
 			// A two-byte length of -1 marks null, as written by writeString.
 			if (l == -1)
 			{
@@ -313,7 +313,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			else if (b == BUF_T_STRING)
 			{
 				byte[] c1 = mBinReader.ReadBytes(2);
-				l = SafeTcpLinkUtils.convert2ByteToInt(c1);
+				l = (short) SafeTcpLinkUtils.convert2ByteToInt(c1);
 			}
 			else if (b == BUF_T_LONGSTRING)
 			{
@@ -350,7 +350,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			if (BUF_T_BYTES == b)
 			{
 				byte[] c1 = mBinReader.ReadBytes(2);
-				len = SafeTcpLinkUtils.convert2ByteToInt(c1);
+				len = (short) SafeTcpLinkUtils.convert2ByteToInt(c1);
 			}
 			else
 			{
@@ -459,7 +459,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 							// Byte blocks share the string path and are shown as UTF-8 text.
 							case BUF_T_BYTES: 
 								byte[] ba32 = bcr.ReadBytes(2);
-								i1 = SafeTcpLinkUtils.convert2ByteToInt(ba32);
+								i1 = (short) SafeTcpLinkUtils.convert2ByteToInt(ba32);
 								if (i1 == 0)
 								{
 									sb.Append("");

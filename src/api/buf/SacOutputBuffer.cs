@@ -437,7 +437,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 							case BUF_T_STRING: 
 							case BUF_T_BYTES: 
 								byte[] ba32 = bcr.ReadBytes(2);
-								i1 = SafeTcpLinkUtils.convert2ByteToInt(ba32);
+								i1 = (short) SafeTcpLinkUtils.convert2ByteToInt(ba32);
 								if (i1 == 0)
 								{
 									sb.Append("");
