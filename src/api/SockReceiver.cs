@@ -473,7 +473,7 @@ namespace com.calvidor.safe.tcplink.api {
                             if (sTopic.Contains(";")) {
                                 string[] topicArray = sTopic.Split(Convert.ToChar(";"));
                                 for (int cnt = 0; cnt < topicArray.Length; cnt++) {
-                                    NofMsgVo oNofMsg = new NofMsgVo(topicArray[cnt], Encoding.ASCII.GetString(bRid), bMsg);
+                                    NofMsgVo oNofMsg = new NofMsgVo(Encoding.ASCII.GetString(bRid), topicArray[cnt], bMsg);
                                     oNofMsg.setSeqno(nSeqno);
                                     if (mApiLogger != null) {
                                         StringBuilder msg1 = new StringBuilder("Bulk push message received: topic=").Append(oNofMsg.getTopic());
@@ -485,7 +485,7 @@ namespace com.calvidor.safe.tcplink.api {
                                     mPushMsgQ.Enqueue(oNofMsg);
                                 }
                             } else {
-                                NofMsgVo oNofMsg = new NofMsgVo(sTopic, sRid, bMsg);
+                                NofMsgVo oNofMsg = new NofMsgVo(sRid, sTopic, bMsg);
                                 oNofMsg.setSeqno(nSeqno);
                                 if (mApiLogger != null) {
                                     StringBuilder msg1 = new StringBuilder("Push message received: topic=").Append(oNofMsg.getTopic());
@@ -498,6 +498,7 @@ namespace com.calvidor.safe.tcplink.api {
                             }
                             break;
                         case 38:
+                        case 40:
                             MsgBaseVo oAsyncRRAckResp = new MsgBaseVo(nMsgType, nSeqno);
                             mRRMsgRecvQ.putRRMsg(nSeqno, oAsyncRRAckResp);
                             break;

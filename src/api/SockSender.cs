@@ -410,7 +410,7 @@ namespace com.calvidor.safe.tcplink.api
                                 writer2.Write((byte)239);
                                 int total_len = 0;
                                 // Types 41 and 46 reserve 8 more bytes than the others (24 versus
-                                // 16). Only type 41 writes the 8-byte piggyback id, though.
+                                // 16) for the 8-byte piggyback id they write.
                                 if (vo.getMsgType() == 41
                                     || vo.getMsgType() == 46) {
                                     // The queue name is counted in chars and written as ASCII, so
@@ -434,7 +434,7 @@ namespace com.calvidor.safe.tcplink.api
                                 writer2.Write(SafeTcpLinkUtils.convertLongTo4Byte(qr_vo.getSeqno()));
                                 writer2.Write(SafeTcpLinkUtils.convertIntTo2Byte(qr_vo.getTimeout()));
                                 writer2.Write((byte)qr_vo.getAcknowledgeMode());
-                                if (vo.getMsgType() == 41)
+                                if (vo.getMsgType() == 41 || vo.getMsgType() == 46)
                                 {
                                     writer2.Write(SafeTcpLinkUtils.convertLongTo8Byte(qr_vo.getPiggybackMsgId()));
                                 }
@@ -455,6 +455,28 @@ namespace com.calvidor.safe.tcplink.api
                                 writer2.Close();
                                 outS2.Close();
                             }
+                            break;
+
+                        case 35:
+                            byte[] cq_name = Encoding.ASCII.GetBytes(((InstructQMsgVo)vo).getQName());
+                            byte[] cq_body = new byte[2 + cq_name.Length];
+                            Array.Copy(SafeTcpLinkUtils.convertIntTo2Byte(cq_name.Length), 0, cq_body, 0, 2);
+                            Array.Copy(cq_name, 0, cq_body, 2, cq_name.Length);
+                            // 13 is the 11 framing bytes plus the 2-byte queue name length.
+                            writeMsg2Sock(vo.getMsgType(), 13 + cq_name.Length, vo.getSeqno(), cq_body);
+                            break;
+
+                        case 39:
+                            ResetQListenerMsgVo rq_vo = (ResetQListenerMsgVo)vo;
+                            byte[] rq_name = Encoding.ASCII.GetBytes(rq_vo.getQName());
+                            byte[] rq_body = new byte[7 + rq_name.Length];
+                            rq_body[0] = (byte)rq_vo.getAckMode();
+                            Array.Copy(SafeTcpLinkUtils.convertLongTo4Byte(rq_vo.getOrgSeqno()), 0, rq_body, 1, 4);
+                            Array.Copy(SafeTcpLinkUtils.convertIntTo2Byte(rq_name.Length), 0, rq_body, 5, 2);
+                            Array.Copy(rq_name, 0, rq_body, 7, rq_name.Length);
+                            // 18 is the 11 framing bytes plus ack mode, the listener's seqno and
+                            // the queue name length.
+                            writeMsg2Sock(vo.getMsgType(), 18 + rq_name.Length, vo.getSeqno(), rq_body);
                             break;
 
                         case 2:
