@@ -90,10 +90,9 @@ namespace com.calvidor.safe.tcplink.stubs
         /// <summary>Sends an async message (type 12) to every connection logged in with the id.</summary>
         public void sendAsyncMessage(string id, byte[] msg)
         {
-            byte[] rid = Encoding.ASCII.GetBytes(id);
             foreach (Connection c in snapshot().Where(c => c.mId == id))
             {
-                sendMessage(c, 12, nextSeqno(), false, false, concat(be(rid.Length, 2), rid), msg);
+                sendMessage(c, 12, nextSeqno(), false, false, writeString(id), msg);
             }
         }
 
@@ -102,12 +101,11 @@ namespace com.calvidor.safe.tcplink.stubs
         public void push(string topic, string rid, byte[] msg)
         {
             string[] topics = topic.Split(';');
-            byte[] t = Encoding.ASCII.GetBytes(topic), r = Encoding.ASCII.GetBytes(rid);
             foreach (Connection c in snapshot())
             {
                 bool held;
                 lock (mLock) held = topics.Any(x => c.mSubscriptions.Contains((rid, x)));
-                if (held) sendMessage(c, 8, nextSeqno(), false, false, concat(be(t.Length, 2), t, be(r.Length, 2), r), msg);
+                if (held) sendMessage(c, 8, nextSeqno(), false, false, concat(writeString(topic), writeString(rid)), msg);
             }
         }
 
@@ -208,7 +206,7 @@ namespace com.calvidor.safe.tcplink.stubs
                     if (mUsers.TryGetValue(id, out string known) && known == password)
                     {
                         c.mId = id;
-                        sendFrame(c, 6, seqno, new byte[0], "connect accepted: id=" + id);
+                        sendAck(c, seqno, "connect accepted: id=" + id);
                     }
                     else
                     {
@@ -218,7 +216,7 @@ namespace com.calvidor.safe.tcplink.stubs
 
                 case 4:
                 case 5:
-                    sendFrame(c, 6, seqno, new byte[0], type == 4 ? "disconnect acked" : "alive check acked");
+                    sendAck(c, seqno, type == 4 ? "disconnect acked" : "alive check acked");
                     break;
 
                 case 2:
@@ -229,7 +227,7 @@ namespace com.calvidor.safe.tcplink.stubs
                         if (type == 2) c.mSubscriptions.Add((rid, topic));
                         else c.mSubscriptions.Remove((rid, topic));
                     }
-                    sendFrame(c, 6, seqno, new byte[0], (type == 2 ? "subscribed" : "unsubscribed") + ": rid=" + rid + " topic=" + topic);
+                    sendAck(c, seqno, (type == 2 ? "subscribed" : "unsubscribed") + ": rid=" + rid + " topic=" + topic);
                     break;
 
                 case 9:
@@ -282,7 +280,7 @@ namespace com.calvidor.safe.tcplink.stubs
                 case 35:
                     string commitQName = readString(body, ref pos);
                     lock (mLock) c.mHeld.Remove(commitQName);
-                    sendFrame(c, 6, seqno, new byte[0], "held messages committed: qname=" + commitQName);
+                    sendAck(c, seqno, "held messages committed: qname=" + commitQName);
                     break;
 
                 case 39:
@@ -343,7 +341,7 @@ namespace com.calvidor.safe.tcplink.stubs
                         else c.mSubscriptions.Remove(p);
                     }
                 }
-                sendFrame(c, 6, seqno, new byte[0], "bulk " + (kind % 2 == 1 ? "subscribe" : "unsubscribe") + " of " + pairs.Count + " pairs");
+                sendAck(c, seqno, "bulk " + (kind % 2 == 1 ? "subscribe" : "unsubscribe") + " of " + pairs.Count + " pairs");
             }
             else
             {
@@ -434,11 +432,7 @@ namespace com.calvidor.safe.tcplink.stubs
         {
             byte[] fields = concat(be(m.mId, 8), new byte[] { (byte)m.mPriority }, be(m.mTtl, 2),
                 new byte[] { (byte)mode, (byte)(m.mRedelivered ? 1 : 0) });
-            if (m.mProperty != null)
-            {
-                byte[] prop = Encoding.ASCII.GetBytes(m.mProperty);
-                fields = concat(fields, be(prop.Length, 2), prop);
-            }
+            if (m.mProperty != null) fields = concat(fields, writeString(m.mProperty));
             sendMessage(c, m.mProperty != null ? 44 : 33, seqno, m.mEncrypted, m.mCompressed, fields, m.mBody);
         }
 
@@ -471,6 +465,11 @@ namespace com.calvidor.safe.tcplink.stubs
                 sendFrame(c, type, seqno, concat(flags, fields, be(msg.Length, 4), segment), "message segment: len=" + len + " total=" + msg.Length + " eom=" + eom);
                 pos += len;
             } while (pos < msg.Length);
+        }
+
+        private void sendAck(Connection c, long seqno, string what)
+        {
+            sendFrame(c, 6, seqno, new byte[0], what);
         }
 
         private void sendNack(Connection c, long seqno, int reason, string what)
@@ -538,6 +537,12 @@ namespace com.calvidor.safe.tcplink.stubs
             string s = Encoding.ASCII.GetString(b, pos + 2, len);
             pos += 2 + len;
             return s;
+        }
+
+        private static byte[] writeString(string s)
+        {
+            byte[] b = Encoding.ASCII.GetBytes(s);
+            return concat(be(b.Length, 2), b);
         }
 
         private static ulong beRead(byte[] b, int pos, int n)
