@@ -1,6 +1,6 @@
 // Stand-in for the SafeTcpLink server, not the real one: a small working server for the tests and
 // the example. It speaks the frames exactly as src/api/SockSender.cs writes them and
-// src/api/SockReceiver.cs reads them (listed in PROTOCOL.md of the shared folder).
+// src/api/SockReceiver.cs reads them.
 using System;
 using System.Collections.Generic;
 using System.IO;
