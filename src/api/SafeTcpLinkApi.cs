@@ -275,6 +275,8 @@ namespace com.calvidor.safe.tcplink.api
 				mTcpClient.ReceiveTimeout = mSockTimeout*1000;
 			}
 
+			mRRMsgSendQ = new InnerMsgQ<MsgBaseVo>("RRMsgSendQ");
+			mRRMsgRecvQ = new RRMsgQ("RRMsgRecvQ");
 			mSockSender = new SockSender(this, mRRMsgSendQ, mRRMsgRecvQ, mTcpClient.GetStream());
 			Thread sockSenderThread = new Thread(new ThreadStart(mSockSender.exec));
 			sockSenderThread.Start();

@@ -236,10 +236,10 @@ namespace com.calvidor.safe.tcplink.api
                             {
                                 mApiLogger.logMsg(2, "Terminating SockSender.");
                             }
-                            // Type 61 is the shutdown signal. It cleans up the send queue, and the
-                            // loop exits once the API reports the link is down.
+                            // Type 61 is the shutdown signal. It cleans up the send queue and
+                            // ends this thread.
                             mSndMsgQ.cleanup();
-                            break;
+                            return;
 
                         case 31:
                             QSndMsgVo qs_vo = (QSndMsgVo)vo;
