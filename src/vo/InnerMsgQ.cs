@@ -23,8 +23,10 @@ namespace com.calvidor.safe.tcplink.vo
         // Called for cleanup all messages in the queue
         public void cleanup()
         {
-            // Clears without taking the lock that Enqueue and Dequeue hold.
-            q.Clear();
+            lock (q)
+            {
+                q.Clear();
+            }
         }
 
         // Add message to the queue from Tail
@@ -44,14 +46,17 @@ namespace com.calvidor.safe.tcplink.vo
         {
             lock (q)
             {
-                // A single Wait with no loop: after a timeout or a wake whose item another thread
+                // A timed Wait has no loop: after a timeout or a wake whose item another thread
                 // already took, the queue can still be empty here.
                 if (q.Count == 0)
                 {
-                    // A timeout of zero means wait with no time limit, not return at once.
+                    // A timeout of zero means wait with no time limit, until an item is there.
                     if (timeout == 0)
                     {
-                        System.Threading.Monitor.Wait(q);
+                        while (q.Count == 0)
+                        {
+                            System.Threading.Monitor.Wait(q);
+                        }
                     }
                     else
                     {
