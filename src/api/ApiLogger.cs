@@ -33,9 +33,9 @@ namespace com.calvidor.safe.tcplink.api
         private StreamWriter mFileWriter = null;
         private int mLogLevel = LOG_LEVEL_DEFAULT;
         /// <summary>
-        /// hh is a 12-hour clock with no AM/PM marker, so 01:00 and 13:00 print the same.
+        /// HH is a 24-hour clock, so 01:00 and 13:00 print apart.
         /// </summary>
-        private const String DATE_FORMAT = "yyyy-MM-dd hh:mm:ss.fff";
+        private const String DATE_FORMAT = "yyyy-MM-dd HH:mm:ss.fff";
 
         /// TCP by SPNetTunnel APIs logger initialization
         /// @param fname  log file name. if it is null, use standard output
@@ -63,14 +63,17 @@ namespace com.calvidor.safe.tcplink.api
         public void logMsg(int level, String msg)
         {
             // Console output is used whenever the file was never opened, failed to open, or was
-            // closed after a write error.
-            if (mFileWriter == null)
+            // closed after a write error. One thread at a time uses the file writer.
+            lock (this)
             {
-                log2Console(level, msg);
-            }
-            else
-            {
-                log2File(level, msg);
+                if (mFileWriter == null)
+                {
+                    log2Console(level, msg);
+                }
+                else
+                {
+                    log2File(level, msg);
+                }
             }
         }
 
@@ -124,19 +127,22 @@ namespace com.calvidor.safe.tcplink.api
         /// TCP by SPNetTunnel APIs logger termination
         public void cleanup()
         {
-            if (mFileWriter != null)
+            lock (this)
             {
-                try
+                if (mFileWriter != null)
                 {
-                    mFileWriter.Close();
+                    try
+                    {
+                        mFileWriter.Close();
+                    }
+                    catch (IOException ex)
+                    {
+                        log2Console(LOG_LEVEL_DEBUG, "Close log file failed: msg=" + ex.Message);
+                    }
                 }
-                catch (IOException ex)
-                {
-                    log2Console(LOG_LEVEL_DEBUG, "Close log file failed: msg=" + ex.Message);
-                }
+                // Safe to call repeatedly; later calls find no writer to close.
+                mFileWriter = null;
             }
-            // Safe to call repeatedly; later calls find no writer to close.
-            mFileWriter = null;
         }
 
         /// @param level log level as string

@@ -44,14 +44,23 @@ namespace com.calvidor.safe.tcplink.api
 		/// </summary>
 		public void cleanup()
 		{
+			/* old responses go first, so that the CANCEL messages put below stay for their requestors */
+			lock (mRequestorMap)
+			{
+				mRespMsgMap.Clear();
+			}
 			if (mRequestorMap.Count > 0)
 			{
-				long[] seqnos = new long[mRequestorMap.Count];
+				long[] seqnos;
+				lock (mRequestorMap)
+				{
+					seqnos = new long[mRequestorMap.Count];
 
-				int c = 0;
-				foreach (long seqno in mRequestorMap.Keys) {
-					seqnos[c] = seqno;
-					c++;
+					int c = 0;
+					foreach (long seqno in mRequestorMap.Keys) {
+						seqnos[c] = seqno;
+						c++;
+					}
 				}
 
 				/* put CANCEL response messages for each of them */
@@ -61,14 +70,19 @@ namespace com.calvidor.safe.tcplink.api
 				}
 			}
 			
-			mRequestorMap.Clear();
-			mRespMsgMap.Clear();
+			lock (mRequestorMap)
+			{
+				mRequestorMap.Clear();
+			}
 		}
 
 		/// <summary> Associate the requestor thread with a particular sequence number </summary>
 		public void  setRequestor(Object req, long seqno)
 		{
-			mRequestorMap.Add(seqno, req);
+			lock (mRequestorMap)
+			{
+				mRequestorMap.Add(seqno, req);
+			}
 		}
 		
 		/// <summary> 
@@ -87,7 +101,10 @@ namespace com.calvidor.safe.tcplink.api
 				if (mRespMsgMap.ContainsKey(seqno))
 				{
 					resp = (MsgBaseVo) mRespMsgMap[seqno];
-					mRespMsgMap.Remove(seqno);
+					lock (mRequestorMap)
+					{
+						mRespMsgMap.Remove(seqno);
+					}
 				}
 				else
 				{
@@ -104,7 +121,10 @@ namespace com.calvidor.safe.tcplink.api
 					if (mRespMsgMap.ContainsKey(seqno))
 					{
 						resp = (MsgBaseVo) mRespMsgMap[seqno];
-						mRespMsgMap.Remove(seqno);
+						lock (mRequestorMap)
+						{
+							mRespMsgMap.Remove(seqno);
+						}
 					}
 					else
 					{
@@ -115,7 +135,12 @@ namespace com.calvidor.safe.tcplink.api
 					}
 				}
 				
-				mRequestorMap.Remove(seqno);
+				/* a response put after the check above has no one left to take it */
+				lock (mRequestorMap)
+				{
+					mRequestorMap.Remove(seqno);
+					mRespMsgMap.Remove(seqno);
+				}
 			}
 			return resp;
 		}
@@ -124,12 +149,17 @@ namespace com.calvidor.safe.tcplink.api
 		public void  putRRMsg(long seqno, MsgBaseVo msg)
 		{
 			Object requestor = null;
-			if (mRequestorMap.ContainsKey(seqno))
+			lock (mRequestorMap)
 			{
-				mRespMsgMap.Add(seqno, msg);
-				requestor = mRequestorMap[seqno];
-				mRequestorMap.Remove(seqno);
-				
+				if (mRequestorMap.ContainsKey(seqno))
+				{
+					mRespMsgMap.Add(seqno, msg);
+					requestor = mRequestorMap[seqno];
+					mRequestorMap.Remove(seqno);
+				}
+			}
+			if (requestor != null)
+			{
 				lock (requestor)
 				{
 					System.Threading.Monitor.Pulse(requestor);

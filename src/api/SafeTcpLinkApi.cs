@@ -321,7 +321,12 @@ namespace com.calvidor.safe.tcplink.api
 			}
 			if(resp == null)
 			{
+				cleanup();
 				throw new SafeTcpLinkApiException("connect to server timed out.", SafeTcpLinkApiException.SAFEAPI_TIMEOUT);
+			}
+			if(resp.getMsgType() == MSG_TYPE_QUIT)
+			{
+				throw new SafeTcpLinkApiException("Connection reset.", SafeTcpLinkApiException.SAFEAPI_CONN_RESET);
 			}
 			if(resp.getMsgType() == MSG_TYPE_NACK)
 			{
@@ -416,6 +421,10 @@ namespace com.calvidor.safe.tcplink.api
 				cleanup();
 				throw new SafeTcpLinkApiException("Negative response for sync request: reason-code="+reason, reason);
 			}
+			else if(resp.getMsgType() == MSG_TYPE_QUIT)
+			{
+				throw new SafeTcpLinkApiException("Connection reset.", SafeTcpLinkApiException.SAFEAPI_CONN_RESET);
+			}
 			else if(resp.getMsgType() == MSG_TYPE_ACK)
 			{
 				if(mApiLogger != null)
@@ -508,7 +517,7 @@ namespace com.calvidor.safe.tcplink.api
 			{
 				throw new SafeTcpLinkApiException("Unknown queue message response: type="+resp.getMsgType());
 			}
-			return seqno;
+			return qMsgId;
 		}
 
 		public QMsg receiveQMsg(String qname, int timeout)
@@ -743,7 +752,6 @@ namespace com.calvidor.safe.tcplink.api
 			}
 
 			SubscribeInfo subInfo = new SubscribeInfo(rid, topic);
-			mSubInfoList.Add(subInfo);
 
 			long seqno = getSeqno();
 			SubscribeReqMsgVo reqMsg = new SubscribeReqMsgVo(MSG_TYPE_SUBSCRIBE, seqno, topic, rid);
@@ -780,6 +788,11 @@ namespace com.calvidor.safe.tcplink.api
 				}
 				throw new SafeTcpLinkApiException(tmp.ToString(), reason);
 			}
+			if(resp.getMsgType() == MSG_TYPE_QUIT)
+			{
+				throw new SafeTcpLinkApiException("Connection reset.", SafeTcpLinkApiException.SAFEAPI_CONN_RESET);
+			}
+			mSubInfoList.Add(subInfo);
 			if(mApiLogger != null)
 			{
 				System.Text.StringBuilder tmp = new System.Text.StringBuilder("Subscribe ack received: seqno=").Append(seqno);
@@ -846,6 +859,10 @@ namespace com.calvidor.safe.tcplink.api
 					mApiLogger.logMsg(ApiLogger.DEBUG, tmp.ToString());
 				}
 				throw new SafeTcpLinkApiException(tmp.ToString(), reason);
+			}
+			if(resp.getMsgType() == MSG_TYPE_QUIT)
+			{
+				throw new SafeTcpLinkApiException("Connection reset.", SafeTcpLinkApiException.SAFEAPI_CONN_RESET);
 			}
 			System.Text.StringBuilder tmp1 = new System.Text.StringBuilder("Unsubscribe ack received: seqno=").Append(seqno);
 			tmp1.Append("  topic=").Append(topic).Append("  rid=").Append(rid);
@@ -1363,6 +1380,21 @@ namespace com.calvidor.safe.tcplink.api
 			if(resp == null)
 			{
 				throw new SafeTcpLinkApiException("Acknowledge queue message timed out: queue="+qname + "  seqno=" + seqno, SafeTcpLinkApiException.SAFEAPI_TIMEOUT);
+			}
+			if(resp.getMsgType() == MSG_TYPE_NACK)
+			{
+				int reason = ((NakRespMsgVo)resp).getReasonCode();
+				System.Text.StringBuilder tmp = new System.Text.StringBuilder("NACK reponse for commit queue messages: seqno=").Append(seqno);
+				tmp.Append("  qname=").Append(qname).Append("  reason-code=").Append(reason);
+				if(mApiLogger != null)
+				{
+					mApiLogger.logMsg(ApiLogger.WARN, tmp.ToString());
+				}
+				throw new SafeTcpLinkApiException(tmp.ToString(), reason);
+			}
+			if(resp.getMsgType() == MSG_TYPE_QUIT)
+			{
+				throw new SafeTcpLinkApiException("Connection reset.", SafeTcpLinkApiException.SAFEAPI_CONN_RESET);
 			}
 
 			if(mApiLogger != null)

@@ -24,7 +24,7 @@ namespace com.calvidor.safe.tcplink.api
 
         public static Int64 convert4ByteToLong(byte[] seqno)
         {
-            return ((seqno[0] & 0xff) << 24) | ((seqno[1] & 0xff) << 16) | ((seqno[2] & 0xff) << 8) | (seqno[3] & 0xff);
+            return ((long)(seqno[0] & 0xff) << 24) | ((seqno[1] & 0xff) << 16) | ((seqno[2] & 0xff) << 8) | (seqno[3] & 0xff);
         }
 
         public static byte[] convertLongTo4Byte(long seqno)

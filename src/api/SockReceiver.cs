@@ -223,7 +223,7 @@ namespace com.calvidor.safe.tcplink.api {
                                 } catch (Exception e) {
                                     StringBuilder msg1 = new StringBuilder("Decrypt sync response message failed: seqno=").Append(nSeqno);
                                     msg1.Append("  msg=").Append(e.Message);
-                                    mApiLogger.logMsg(4, msg1.ToString());
+                                    if (mApiLogger != null) mApiLogger.logMsg(4, msg1.ToString());
                                     throw;
                                 }
                                 if (mApiLogger != null) {
@@ -351,7 +351,7 @@ namespace com.calvidor.safe.tcplink.api {
                                 } catch (Exception e) {
                                     StringBuilder msg1 = new StringBuilder("Decrypt queue message failed: seqno=").Append(nSeqno);
                                     msg1.Append("  msg=").Append(e.Message);
-                                    mApiLogger.logMsg(4, msg1.ToString());
+                                    if (mApiLogger != null) mApiLogger.logMsg(4, msg1.ToString());
                                     throw;
                                 }
                                 if (mApiLogger != null) {
@@ -569,7 +569,7 @@ namespace com.calvidor.safe.tcplink.api {
                                 } catch (Exception e) {
                                     StringBuilder msg1 = new StringBuilder("Decompress async message failed: seqno=").Append(nSeqno);
                                     msg1.Append("  msg=").Append(e.Message);
-                                    mApiLogger.logMsg(1, msg1.ToString());
+                                    if (mApiLogger != null) mApiLogger.logMsg(1, msg1.ToString());
                                     break;
                                 }
                                 if (mApiLogger != null) {
@@ -588,7 +588,7 @@ namespace com.calvidor.safe.tcplink.api {
                                 } catch (Exception e) {
 			                        StringBuilder msg1 = new StringBuilder("Decrypt async message failed: seqno=").Append(nSeqno);
 			                        msg1.Append("  msg=").Append(e.Message);
-			                        mApiLogger.logMsg(1, msg1.ToString());
+			                        if (mApiLogger != null) mApiLogger.logMsg(1, msg1.ToString());
                                     break;
                                 }
                                 if (mApiLogger != null) {
@@ -604,7 +604,8 @@ namespace com.calvidor.safe.tcplink.api {
                             if (mApiLogger != null) {
                                 mApiLogger.logMsg(3, "Unknown message type received: type=" + nMsgType);
                             }
-                            continue;
+                            recvMsgFromSock(new byte[nMsgLen2 - 11]);
+                            break;
                     }
 
                     // Get trailer

@@ -59,8 +59,7 @@ namespace com.calvidor.safe.tcplink.api
                         if (mApiLogger != null)
                         {
                             string msg = null;
-                            // vo is dereferenced here before the null check further down.
-                            if (vo.getMsgType() == 61)
+                            if (vo == null || vo.getMsgType() == 61)
                             {
                                 msg = "terminating SockSender.";
                             } else
@@ -222,10 +221,9 @@ namespace com.calvidor.safe.tcplink.api
 
                                 seg_msg = new byte[len];
                                 Array.Copy(rr_vo.getMessage(), seg_pos, seg_msg, 0, len);
-                                // The frame length is 20 fixed bytes plus the saclet id length
-                                // plus the segment length. The id length is counted in chars but
-                                // written as UTF-8 bytes, so the two agree only for ASCII ids.
-                                writeRRMsg2Sock(vo.getMsgType(), 20 + rr_vo.getSacletId().Length + len, rr_vo.getSeqno(),
+                                // The frame length is 20 fixed bytes plus the saclet id's UTF-8
+                                // byte count plus the segment length.
+                                writeRRMsg2Sock(vo.getMsgType(), 20 + Encoding.UTF8.GetByteCount(rr_vo.getSacletId()) + len, rr_vo.getSeqno(),
                                     compress, encrypt, eom, rr_vo.getSacletId(), rr_vo.getMsgTotalLen(), seg_msg);
                                 seg_pos += len;
                             }
@@ -562,8 +560,8 @@ namespace com.calvidor.safe.tcplink.api
                 writer.Write((byte)encryption);
                 writer.Write((byte)compression);
                 writer.Write((byte)eom);
-                // The id length prefix counts chars while the bytes written are UTF-8.
-                writer.Write(SafeTcpLinkUtils.convertIntTo2Byte(saclet_id.Length));
+                // The id length prefix counts the UTF-8 bytes written after it.
+                writer.Write(SafeTcpLinkUtils.convertIntTo2Byte(Encoding.UTF8.GetByteCount(saclet_id)));
                 writer.Write(Encoding.UTF8.GetBytes(saclet_id));
                 writer.Write(SafeTcpLinkUtils.convertLongTo4Byte(rr_msg_len));
                 writer.Write(msg);

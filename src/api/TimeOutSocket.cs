@@ -6,16 +6,15 @@ namespace com.calvidor.safe.tcplink.api
 	// TCP connections must have a timeout value.
 	class TimeOutSocket
 	{
-		private static ManualResetEvent TimeoutObject = new ManualResetEvent(false);
-		private static Exception socketexception;
-		private static bool IsConnectionSuccessful = false;
+		// Each connect attempt has its own event and result, so a late callback of one attempt
+		// never signals another.
+		private ManualResetEvent TimeoutObject = new ManualResetEvent(false);
+		private Exception socketexception;
+		private bool IsConnectionSuccessful = false;
 
         internal static TcpClient Connect(string ip, int port, int timeoutMSec)
         {
-            TimeoutObject.Reset();
-            socketexception = null;
-            IsConnectionSuccessful = false;
-            TcpClient tcpclient = new TcpClient();
+            TimeOutSocket s = new TimeOutSocket();
             System.Net.IPAddress[] ipAdds = System.Net.Dns.GetHostAddresses(ip);
             string hostAddress = string.Empty;
             foreach (System.Net.IPAddress ipAdd in ipAdds)
@@ -25,16 +24,18 @@ namespace com.calvidor.safe.tcplink.api
                     break;
                 }
             if (hostAddress == string.Empty) throw new System.Exception("IP address not found: host=" + ip);
-            tcpclient.BeginConnect(hostAddress, port, new AsyncCallback(CallBackMethod), tcpclient);
-            if (TimeoutObject.WaitOne(timeoutMSec, false))
+            TcpClient tcpclient = new TcpClient();
+            tcpclient.BeginConnect(hostAddress, port, new AsyncCallback(s.CallBackMethod), tcpclient);
+            if (s.TimeoutObject.WaitOne(timeoutMSec, false))
             {
-                if (IsConnectionSuccessful)
+                if (s.IsConnectionSuccessful)
                 {
                     return tcpclient;
                 }
                 else
                 {
-                    throw socketexception;
+                    tcpclient.Close();
+                    throw s.socketexception;
                 }
             }
             else
@@ -44,7 +45,7 @@ namespace com.calvidor.safe.tcplink.api
             }
         }
 
-		private static void CallBackMethod(IAsyncResult asyncresult)
+		private void CallBackMethod(IAsyncResult asyncresult)
 		{
 			try
 			{

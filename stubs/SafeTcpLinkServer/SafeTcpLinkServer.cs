@@ -279,6 +279,11 @@ namespace com.calvidor.safe.tcplink.stubs
 
                 case 35:
                     string commitQName = readString(body, ref pos);
+                    if (!mQueues.ContainsKey(commitQName))
+                    {
+                        sendNack(c, seqno, ERR_INVALID_QNAME, "queue not defined: " + commitQName);
+                        break;
+                    }
                     lock (mLock) c.mHeld.Remove(commitQName);
                     sendAck(c, seqno, "held messages committed: qname=" + commitQName);
                     break;

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using com.calvidor.safe.tcplink.api;
 using com.calvidor.safe.tcplink.vo;
 using Xunit;
@@ -37,6 +40,13 @@ namespace com.calvidor.safe.tcplink.tests
             api.connect(ID, PASSWORD, 5);
             Assert.Equal(SafeTcpLinkApiException.SAFEAPI_ALREADY_CONNECTED, codeOf(() => api.connect(ID, PASSWORD, 5)));
             api.disconnect();
+
+            TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            SafeTcpLinkApi unanswered = new SafeTcpLinkApi("localhost", ((IPEndPoint)silent.LocalEndpoint).Port);
+            Assert.Equal(SafeTcpLinkApiException.SAFEAPI_TIMEOUT, codeOf(() => unanswered.connect(ID, PASSWORD, 1)));
+            Assert.False(unanswered.isConnected());
+            silent.Stop();
         }
 
         [Fact]
@@ -72,9 +82,13 @@ namespace com.calvidor.safe.tcplink.tests
             Assert.True(api.isConnected());
             assertNothing(listener.mReceived);
 
+            Task<int> waiting = Task.Factory.StartNew(() => codeOf(() => api.receiveQMsg("orders", 30)), TaskCreationOptions.LongRunning);
+            Thread.Sleep(500);
             mServer.stop();
             Assert.IsAssignableFrom<Exception>(next(listener.mReceived));
             Assert.False(api.isConnected());
+            Assert.True(waiting.Wait(5000), "the waiting receive did not end");
+            Assert.Equal(SafeTcpLinkApiException.SAFEAPI_CONN_RESET, waiting.Result);
         }
 
         [Fact]

@@ -40,12 +40,13 @@ namespace com.calvidor.safe.tcplink.tests
         public void SentMessagesComeBackWithBytesPriorityTtlAndId()
         {
             QMsg sent = new QMsg("orders", 7, 60, SafeTcpLinkApi.AUTO_ACKNOWLEDGE, false, false, new byte[] { 1, 2, 3 });
-            mApi.sendQMsg(sent);
+            long id = mApi.sendQMsg(sent);
             QMsg got = mApi.receiveQMsg("orders", 5);
             Assert.Equal(new byte[] { 1, 2, 3 }, got.getMsg());
             Assert.Equal(7, got.getPriority());
             Assert.Equal(60, got.getTtl());
             Assert.Equal(sent.getQMsgId(), got.getQMsgId());
+            Assert.Equal(id, got.getQMsgId());
 
             byte[] large = Enumerable.Range(0, 40000).Select(i => (byte)(i % 251)).ToArray();
             mApi.sendQMsg(new QMsg("orders", 4, 0, SafeTcpLinkApi.AUTO_ACKNOWLEDGE, true, true, large));
@@ -60,6 +61,7 @@ namespace com.calvidor.safe.tcplink.tests
             Assert.Null(mApi.receiveQMsg("orders", 1));
             Assert.Null(mApi.receiveQMsgNoWait("orders"));
             Assert.Equal(SafeTcpLinkApiException.ERR_INVALID_QNAME, codeOf(() => mApi.receiveQMsg("nowhere", 1)));
+            Assert.Equal(SafeTcpLinkApiException.ERR_INVALID_QNAME, codeOf(() => mApi.acknowledge("nowhere")));
 
             mApi.sendQMsg(message("low", 1));
             mApi.sendQMsg(message("high", 8));

@@ -6,7 +6,7 @@ using com.calvidor.safe.tcplink.api;
 using com.calvidor.safe.tcplink.stubs;
 using Xunit;
 
-// TimeOutSocket keeps static state, so two connects at once would interfere.
+// One test at a time: several wait fixed times for what the stand-in sends.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace com.calvidor.safe.tcplink.tests

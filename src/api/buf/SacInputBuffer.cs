@@ -430,7 +430,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 							
 							case BUF_T_INT: 
                                  byte[] bal4 = bcr.ReadBytes(4);
-								 sb.Append(SafeTcpLinkUtils.convert4ByteToLong(bal4));
+								 sb.Append((int) SafeTcpLinkUtils.convert4ByteToLong(bal4));
 								break;
 							
 							case BUF_T_LONG: 
@@ -503,10 +503,11 @@ namespace com.calvidor.safe.tcplink.api.buf
 						// end of file
 						break;
 					}
-					catch (System.IO.IOException ioe)
+					catch (System.Exception ioe)
 					{
 						// The dump built so far is replaced by the error text.
 						sb = new System.Text.StringBuilder("Exception raised: msg=" + ioe.ToString());
+						break;
 					}
 				}
 			}

@@ -352,7 +352,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 		/// </summary>
 		public string toString()
 		{
-			byte[] b = mMemStream.ToArray();
+			byte[] b = mIsClosed ? new byte[0] : mMemStream.ToArray();
 			if (b.Length == 0)
 				return "";
             
@@ -409,7 +409,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 							
 							case BUF_T_INT: 
                                  byte[] bal4 = bcr.ReadBytes(4);
-								 sb.Append(SafeTcpLinkUtils.convert4ByteToLong(bal4));
+								 sb.Append((int) SafeTcpLinkUtils.convert4ByteToLong(bal4));
 								break;
 							
 							case BUF_T_LONG: 
