@@ -2,7 +2,6 @@ using System.Threading;
 using System.Net.Sockets;
 using System.IO;
 using System.IO.Compression;
-using Thread = System.Threading.Thread;
 
 namespace com.calvidor.safe.tcplink.api
 {

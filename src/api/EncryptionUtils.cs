@@ -10,7 +10,7 @@ namespace com.calvidor.safe.tcplink.api
 	internal class EncryptionUtils
 	{
 
-		public static readonly byte[] SALT_ARY = Encoding.ASCII.GetBytes("AES_KEY_16_BYTES");
+		public static readonly byte[] AES_KEY_ARY = Encoding.ASCII.GetBytes("AES_KEY_16_BYTES");
 		
 		private static readonly byte[] IV_ARY = new byte[]{0xac, 0x89, 0x19, 0x38, 0x9c, 0x64, 0x88, 0xd3, 0x54, 0x43, 0x60, 0x0A, 0x18, 0x6F, 0x70, 0x89};
 		
@@ -25,7 +25,7 @@ namespace com.calvidor.safe.tcplink.api
 		{
 			RijndaelManaged RMCrypto = new RijndaelManaged();
 
-			RMCrypto.Key = SALT_ARY;
+			RMCrypto.Key = AES_KEY_ARY;
 			RMCrypto.IV = IV_ARY;
 			RMCrypto.Mode = CipherMode.CBC;
 			RMCrypto.Padding = PaddingMode.PKCS7;
@@ -39,7 +39,7 @@ namespace com.calvidor.safe.tcplink.api
 		{
 			RijndaelManaged RMCrypto = new RijndaelManaged();
 			
-			RMCrypto.Key = SALT_ARY;
+			RMCrypto.Key = AES_KEY_ARY;
 			RMCrypto.IV = IV_ARY;
 			RMCrypto.Mode = CipherMode.CBC;
 			RMCrypto.Padding = PaddingMode.PKCS7;

@@ -1,7 +1,5 @@
 using System;
 using System.Net.Sockets;
-using VO = com.calvidor.safe.tcplink.vo;
-using Thread = System.Threading.Thread;
 
 namespace com.calvidor.safe.tcplink.api
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Text;
-using Thread = System.Threading.Thread;
-using collection = com.calvidor.safe.tcplink.vo;
-using Queue = System.Collections.Queue;
+using com.calvidor.safe.tcplink.vo;
 
 namespace com.calvidor.safe.tcplink.api
 {
@@ -19,7 +17,7 @@ namespace com.calvidor.safe.tcplink.api
 	{
 		
 		/// <summary> message queue containing received push messages </summary>
-        private collection.InnerMsgQ<collection.NofMsgVo> mPushMsgRecvQ = null;
+        private InnerMsgQ<NofMsgVo> mPushMsgRecvQ = null;
 		
 		/// <summary> caller-provided listener interface for notifying push messages </summary>
 		private PushMessageListener mListener = null;
@@ -28,7 +26,7 @@ namespace com.calvidor.safe.tcplink.api
 		private static ApiLogger mApiLogger = SafeTcpLinkApi.getApiLogger();
 		
 		/// <summary> Construct the push message handler thread object   </summary>
-		public PushMsgHandler(collection.InnerMsgQ<collection.NofMsgVo> recvq, PushMessageListener listener)
+		public PushMsgHandler(InnerMsgQ<NofMsgVo> recvq, PushMessageListener listener)
         {
 			mPushMsgRecvQ = recvq;
 			mListener = listener;
@@ -44,7 +42,7 @@ namespace com.calvidor.safe.tcplink.api
 			
 			mPushMsgRecvQ.cleanup();
 			
-			collection.NofMsgVo notif = null;
+			NofMsgVo notif = null;
 			
 			while (true)
 			{

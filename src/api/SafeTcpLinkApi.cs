@@ -299,7 +299,7 @@ namespace com.calvidor.safe.tcplink.api
 
 			mSymKey = EncryptionUtils.generateKey();
 			Buffer.BlockCopy(mSymKey, 0, buf, 2+idAry.Length+2+pwAry.Length, mSymKey.Length);
-			buf = EncryptionUtils.encrypt(EncryptionUtils.SALT_ARY, buf);
+			buf = EncryptionUtils.encrypt(EncryptionUtils.AES_KEY_ARY, buf);
 
 			long seqno = getSeqno();
 			ConnReqMsgVo msgVo = new ConnReqMsgVo(MSG_TYPE_CONNECT, seqno, buf);
@@ -338,7 +338,7 @@ namespace com.calvidor.safe.tcplink.api
 				cleanup();
 				throw new SafeTcpLinkApiException("connect to server failed: reason-code="+reason, reason);
 			}
-			mSymKey = EncryptionUtils.SALT_ARY;
+			mSymKey = EncryptionUtils.AES_KEY_ARY;
 			if(mApiLogger != null)
 			{
 				mApiLogger.logMsg(ApiLogger.LOG, "Connect succeeded: ip="+mIp+"  port="+mPort);
@@ -720,9 +720,9 @@ namespace com.calvidor.safe.tcplink.api
 					throw new SafeTcpLinkApiException("Push message listener already exist!", SafeTcpLinkApiException.SAFEAPI_PUSH_LSR_EXIST);
 				}
 				mPushMsgListener = listener;
-				PushMsgHandler pHnadler = new PushMsgHandler(mPushMsgQ, listener);
-				Thread pHnadlerThread = new Thread(new ThreadStart(pHnadler.exec));
-				pHnadlerThread.Start();
+				PushMsgHandler pHandler = new PushMsgHandler(mPushMsgQ, listener);
+				Thread pHandlerThread = new Thread(new ThreadStart(pHandler.exec));
+				pHandlerThread.Start();
 			}
 		}
 
@@ -1246,7 +1246,7 @@ namespace com.calvidor.safe.tcplink.api
 				{
 					reqMsg = new QRcvMsgVo(MSG_TYPE_QRCV_SELECTOR_MSG_PIGGYBACK, seqno, qname, selector, mode, timeout);
 				}
-				reqMsg.setPiggybackSeqno(pmsgid);
+				reqMsg.setPiggybackMsgId(pmsgid);
 				if(mApiLogger != null)
 				{
 					System.Text.StringBuilder tmp = new System.Text.StringBuilder("Receive queue message with piggyback for listener request sent: qname=").Append(qname);

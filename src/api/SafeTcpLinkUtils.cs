@@ -102,45 +102,45 @@ namespace com.calvidor.safe.tcplink.api
         }
 
         public static byte[] convertFloatTo4Byte(float value){
-            byte[] float0 = BitConverter.GetBytes(value);
-            byte[] jByte = new byte[float0.Length];
-            for (int i = 0; i < float0.Length; i++)
+            byte[] hostOrder = BitConverter.GetBytes(value);
+            byte[] bigEndian = new byte[hostOrder.Length];
+            for (int i = 0; i < hostOrder.Length; i++)
             {
-                jByte[i] = float0[float0.Length - 1 - i];
+                bigEndian[i] = hostOrder[hostOrder.Length - 1 - i];
             }
-           return jByte;
+           return bigEndian;
         }
 
         public static byte[] convertDoubleTo8Byte(double value)
         {
-            byte[] float0 = BitConverter.GetBytes(value);
-            byte[] jByte = new byte[float0.Length];
-            for (int i = 0; i < float0.Length; i++)
+            byte[] hostOrder = BitConverter.GetBytes(value);
+            byte[] bigEndian = new byte[hostOrder.Length];
+            for (int i = 0; i < hostOrder.Length; i++)
             {
-                jByte[i] = float0[float0.Length - 1 - i];
+                bigEndian[i] = hostOrder[hostOrder.Length - 1 - i];
             }
-            return jByte;
+            return bigEndian;
         }
 
-        public static Double conevert8ByteToDouble(byte[] v)
+        public static Double convert8ByteToDouble(byte[] v)
         {
-            byte[] float0 = new byte[v.Length];
-            for (int i = 0; i < float0.Length; i++)
+            byte[] hostOrder = new byte[v.Length];
+            for (int i = 0; i < hostOrder.Length; i++)
             {
-                float0[i] = v[float0.Length - 1 - i];
+                hostOrder[i] = v[hostOrder.Length - 1 - i];
             }
-           return BitConverter.ToDouble(float0, 0);
+           return BitConverter.ToDouble(hostOrder, 0);
 
         }
 
-        public static float conevert4ByteToFloat(byte[] v)
+        public static float convert4ByteToFloat(byte[] v)
         {
-            byte[] float0 = new byte[v.Length];
-            for (int i = 0; i < float0.Length; i++)
+            byte[] hostOrder = new byte[v.Length];
+            for (int i = 0; i < hostOrder.Length; i++)
             {
-                float0[i] = v[float0.Length - 1 - i];
+                hostOrder[i] = v[hostOrder.Length - 1 - i];
             }
-            return BitConverter.ToSingle(float0, 0);
+            return BitConverter.ToSingle(hostOrder, 0);
 
         }
     }

@@ -40,7 +40,7 @@ namespace com.calvidor.safe.tcplink.api {
         /// Map containing incomplete message infomation.
         /// (Seqno, IncompleteMsgInfo)
         /// </summary>
-        private Hashtable mIncompletMsgMap = new Hashtable();
+        private Hashtable mIncompleteMsgMap = new Hashtable();
 
         /// <summary>
         /// API logger.
@@ -106,7 +106,7 @@ namespace com.calvidor.safe.tcplink.api {
 
                     byte[] bMsgLen = new byte[2];
                     recvMsgFromSock(bMsgLen);
-                    int nMsgLen2 = SafeTcpLinkUtils.convert2ByteToInt(bMsgLen);
+                    int nFrameLen = SafeTcpLinkUtils.convert2ByteToInt(bMsgLen);
 
                     byte[] bMsgType = new byte[1];
                     recvMsgFromSock(bMsgType);
@@ -165,12 +165,12 @@ namespace com.calvidor.safe.tcplink.api {
                             recvMsgFromSock(lenBuf10);
                             long nMsgLen = SafeTcpLinkUtils.convert4ByteToLong(lenBuf10);
                     
-                            nMaxMsgLen = nMsgLen2 - 18;
+                            nMaxMsgLen = nFrameLen - 18;
                             bMsg = new byte[nMaxMsgLen];
                             recvMsgFromSock(bMsg);
             
                             // check whether the response is segmented into several packets
-                            incompleteMsgInfo = (IncompleteMsgInfo)mIncompletMsgMap[nSeqno];
+                            incompleteMsgInfo = (IncompleteMsgInfo)mIncompleteMsgMap[nSeqno];
                             if (incompleteMsgInfo == null) {
                                 if (!bCompleteMessage) {
                                     if (mApiLogger != null) {
@@ -180,7 +180,7 @@ namespace com.calvidor.safe.tcplink.api {
                                         mApiLogger.logMsg(1, msg1.ToString());
                                     }
                                     // First packet
-                                    mIncompletMsgMap.Add(nSeqno, new IncompleteMsgInfo(nMsgLen, bMsg));
+                                    mIncompleteMsgMap.Add(nSeqno, new IncompleteMsgInfo(nMsgLen, bMsg));
                                     break;
                                 }
                             } else {
@@ -198,7 +198,7 @@ namespace com.calvidor.safe.tcplink.api {
                                         mApiLogger.logMsg(1, msg1.ToString());
                                     }
                                     bMsg = incompleteMsgInfo.getMsg();
-                                    mIncompletMsgMap.Remove(nSeqno);
+                                    mIncompleteMsgMap.Remove(nSeqno);
                                 } else {
                                     // Still in the middle
                                     break;
@@ -258,29 +258,29 @@ namespace com.calvidor.safe.tcplink.api {
                             recvMsgFromSock(bMsgIdNumber);
 
                             recvMsgFromSock(bFlags);
-                            int nQId = (int)(bFlags[0]);
+                            int nPriority = (int)(bFlags[0]);
 
-                            byte[] bMqPriority = new byte[2];
-                            recvMsgFromSock(bMqPriority);
+                            byte[] bTtl = new byte[2];
+                            recvMsgFromSock(bTtl);
 
                             recvMsgFromSock(bFlags);
-                            int nMsgType2 = (int)(bFlags[0]);
+                            int nAckMode = (int)(bFlags[0]);
 
                             recvMsgFromSock(bFlags);
                             bool bRedeliveryFlag = (bFlags[0] == 1);
 
-                            string mqExtMsgId = null;
-                            int nExtMsgIdLen = 0;
+                            string sMsgProperty = null;
+                            int nPropertyLen = 0;
                             if (nMsgType == 44) {
-                                byte[] bMqExtMsgIdLen = new byte[2];
-                                recvMsgFromSock(bMqExtMsgIdLen);
-                                nExtMsgIdLen = SafeTcpLinkUtils.convert2ByteToInt(bMqExtMsgIdLen);
-                                byte[] bMqExtMsgId = new byte[nExtMsgIdLen];
-                                recvMsgFromSock(bMqExtMsgId);
-                                mqExtMsgId = Encoding.ASCII.GetString(bMqExtMsgId);
-                                nMaxMsgLen = nMsgLen2 - 31 - 2 - nExtMsgIdLen;
+                                byte[] bPropertyLen = new byte[2];
+                                recvMsgFromSock(bPropertyLen);
+                                nPropertyLen = SafeTcpLinkUtils.convert2ByteToInt(bPropertyLen);
+                                byte[] bProperty = new byte[nPropertyLen];
+                                recvMsgFromSock(bProperty);
+                                sMsgProperty = Encoding.ASCII.GetString(bProperty);
+                                nMaxMsgLen = nFrameLen - 31 - 2 - nPropertyLen;
                             } else {
-                                nMaxMsgLen = nMsgLen2 - 31;
+                                nMaxMsgLen = nFrameLen - 31;
                             }
 
                             byte[] bqLenBuf = new byte[4];
@@ -291,7 +291,7 @@ namespace com.calvidor.safe.tcplink.api {
                             recvMsgFromSock(bqMsg);
 
                             // check whether the response is segmented into several packets
-                            incompleteMsgInfo = (IncompleteMsgInfo)mIncompletMsgMap[nSeqno];
+                            incompleteMsgInfo = (IncompleteMsgInfo)mIncompleteMsgMap[nSeqno];
                             if (incompleteMsgInfo == null) {
                                 if (!bCompleteMessage) {
                                     if (mApiLogger != null) {
@@ -301,7 +301,7 @@ namespace com.calvidor.safe.tcplink.api {
                                         mApiLogger.logMsg(1, msg1.ToString());
                                     }
                                     // First packet
-                                    mIncompletMsgMap.Add(nSeqno, new IncompleteMsgInfo(nqMsgLen, bqMsg));
+                                    mIncompleteMsgMap.Add(nSeqno, new IncompleteMsgInfo(nqMsgLen, bqMsg));
                                     break;
                                 }
                             } else {
@@ -319,18 +319,18 @@ namespace com.calvidor.safe.tcplink.api {
                                         mApiLogger.logMsg(1, msg1.ToString());
                                     }
                                     bqMsg = incompleteMsgInfo.getMsg();
-                                    mIncompletMsgMap.Remove(nSeqno);
+                                    mIncompleteMsgMap.Remove(nSeqno);
                                 } else {
                                     // Still in the middle
                                     break;
                                 }
                             }
 
-                            QMsgVo qMsgVo = new QMsgVo(nSeqno, null, mqExtMsgId,
+                            QMsgVo qMsgVo = new QMsgVo(nSeqno, null, sMsgProperty,
                                 SafeTcpLinkUtils.convert8ByteToLong(bMsgIdNumber),
-                                nQId,
-                                SafeTcpLinkUtils.convert2ByteToInt(bMqPriority),
-                                nMsgType2, bCompressed, bEncrypted, bCompleteMessage,
+                                nPriority,
+                                SafeTcpLinkUtils.convert2ByteToInt(bTtl),
+                                nAckMode, bCompressed, bEncrypted, bCompleteMessage,
                                 nqMsgLen, 
                                 bqMsg);
                             qMsgVo.setRedeliveryFlag(bRedeliveryFlag);
@@ -388,7 +388,7 @@ namespace com.calvidor.safe.tcplink.api {
                             // Read msg
                             recvMsgFromSock(bMsgTotalLen);
                             nMsgTotalLen = SafeTcpLinkUtils.convert4ByteToLong(bMsgTotalLen);
-                            nMaxMsgLen = nMsgLen2 - (20 + nTopicLen + 2 + nRidLen);
+                            nMaxMsgLen = nFrameLen - (20 + nTopicLen + 2 + nRidLen);
                             bMsg = new byte[nMaxMsgLen];
                             recvMsgFromSock(bMsg);
 
@@ -520,7 +520,7 @@ namespace com.calvidor.safe.tcplink.api {
                             // Read msg
                             recvMsgFromSock(bMsgTotalLen);
                             nMsgTotalLen = SafeTcpLinkUtils.convert4ByteToLong(bMsgTotalLen);
-                            nMaxMsgLen = nMsgLen2 - (20 + nRidLen);
+                            nMaxMsgLen = nFrameLen - (20 + nRidLen);
                             bMsg = new byte[nMaxMsgLen];
                             recvMsgFromSock(bMsg);
 
@@ -604,7 +604,7 @@ namespace com.calvidor.safe.tcplink.api {
                             if (mApiLogger != null) {
                                 mApiLogger.logMsg(3, "Unknown message type received: type=" + nMsgType);
                             }
-                            recvMsgFromSock(new byte[nMsgLen2 - 11]);
+                            recvMsgFromSock(new byte[nFrameLen - 11]);
                             break;
                     }
 

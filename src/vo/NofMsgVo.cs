@@ -36,7 +36,7 @@ namespace com.calvidor.safe.tcplink.vo
 
         // for both publish and notification message
         public NofMsgVo(int type, long uid, String rid, String topic,
-                int compression, int encrytion, int eom, long total_len,
+                int compression, int encryption, int eom, long total_len,
                 byte[] msg)
         {
             mMsgType = type;
@@ -45,7 +45,7 @@ namespace com.calvidor.safe.tcplink.vo
             mTopic = topic;
             mNofMsg = msg;
             mCompression = compression;
-            mEncryption = encrytion;
+            mEncryption = encryption;
             mEOM = eom;
             mNofMsgLen = total_len;
         }

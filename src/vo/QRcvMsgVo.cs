@@ -13,7 +13,7 @@ namespace com.calvidor.safe.tcplink.vo
         private Int32 mTimeout = 0;
         private Int32 mAckMode = 1;
         /// <summary>
-        /// Piggyback id, 0 when unset; note that the setter is named with Seqno but stores this id.
+        /// Piggyback id, 0 when unset.
         /// </summary>
         private Int64 mPbMsgId = 0;
         /// <summary>
@@ -76,7 +76,7 @@ namespace com.calvidor.safe.tcplink.vo
             return mPbMsgId;
         }
 
-        public void setPiggybackSeqno(Int64 id)
+        public void setPiggybackMsgId(Int64 id)
         {
             mPbMsgId = id;
         }

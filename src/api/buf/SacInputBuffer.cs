@@ -95,7 +95,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			if (b != BUF_T_DOUBLE)
 				throw new System.IO.IOException("Inconsistent data type read: type=" + BUF_TYPE_DESCRIPTION[b]);
 			byte[] c = mBinReader.ReadBytes(8);
-			return SafeTcpLinkUtils.conevert8ByteToDouble(c);
+			return SafeTcpLinkUtils.convert8ByteToDouble(c);
 		}
 		
 		
@@ -110,7 +110,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			if (b != BUF_T_FLOAT)
 				throw new System.IO.IOException("Inconsistent data type read: type=" + BUF_TYPE_DESCRIPTION[b]);
 			byte[] c = mBinReader.ReadBytes(4);
-			return SafeTcpLinkUtils.conevert4ByteToFloat(c);
+			return SafeTcpLinkUtils.convert4ByteToFloat(c);
 		}
 		
 		
@@ -415,12 +415,12 @@ namespace com.calvidor.safe.tcplink.api.buf
 							
 							case BUF_T_DOUBLE: 
                                 byte[] ba = bcr.ReadBytes(8);
-								sb.Append(SafeTcpLinkUtils.conevert8ByteToDouble(ba));
+								sb.Append(SafeTcpLinkUtils.convert8ByteToDouble(ba));
 								break;
 							
 							case BUF_T_FLOAT: 
                                 byte[] ba4 = bcr.ReadBytes(4);
-								sb.Append(SafeTcpLinkUtils.conevert4ByteToFloat(ba4));
+								sb.Append(SafeTcpLinkUtils.convert4ByteToFloat(ba4));
 								break;
 							
 							case BUF_T_SHORT: 

@@ -394,12 +394,12 @@ namespace com.calvidor.safe.tcplink.api.buf
 							
 							case BUF_T_DOUBLE: 
                                 byte[] ba = bcr.ReadBytes(8);
-								sb.Append(SafeTcpLinkUtils.conevert8ByteToDouble(ba));
+								sb.Append(SafeTcpLinkUtils.convert8ByteToDouble(ba));
 								break;
 							
 							case BUF_T_FLOAT: 
                                 byte[] ba4 = bcr.ReadBytes(4);
-								sb.Append(SafeTcpLinkUtils.conevert4ByteToFloat(ba4));
+								sb.Append(SafeTcpLinkUtils.convert4ByteToFloat(ba4));
 								break;
 							
 							case BUF_T_SHORT: 
