@@ -27,7 +27,7 @@ namespace com.calvidor.safe.tcplink.api
 			
 			if (SafeTcpLinkApi.getApiLogger() != null)
 			{
-				SafeTcpLinkApi.getApiLogger().logMsg(1, "Data compressed: uncompressed-len=" + data.Length + "  compressed-len=" + compressedBuffer.Length);
+				SafeTcpLinkApi.getApiLogger().logMsg(ApiLogger.LOG_LEVEL_DEBUG, "Data compressed: uncompressed-len=" + data.Length + "  compressed-len=" + compressedBuffer.Length);
 			}
 			return compressedBuffer;
 		}

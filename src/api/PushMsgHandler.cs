@@ -37,7 +37,7 @@ namespace com.calvidor.safe.tcplink.api
 		{
 			if (mApiLogger != null)
 			{
-				mApiLogger.logMsg(2, "PushMsgHandler started.");
+				mApiLogger.logMsg(ApiLogger.LOG_LEVEL_INFO, "PushMsgHandler started.");
 			}
 			
 			mPushMsgRecvQ.cleanup();
@@ -48,7 +48,7 @@ namespace com.calvidor.safe.tcplink.api
 			{
 				if (mApiLogger != null)
 				{
-					mApiLogger.logMsg(2, "PushMsgHandler waiting for message: qsize=" + mPushMsgRecvQ.getQSize());
+					mApiLogger.logMsg(ApiLogger.LOG_LEVEL_INFO, "PushMsgHandler waiting for message: qsize=" + mPushMsgRecvQ.getQSize());
 				}
 				/* wait until notification is enqueued */
 				try
@@ -59,7 +59,7 @@ namespace com.calvidor.safe.tcplink.api
 				{
 					if (mApiLogger != null)
 					{
-						mApiLogger.logMsg(3, "Exception caught by PushMsgHandler: msg=" + e.Message);
+						mApiLogger.logMsg(ApiLogger.LOG_LEVEL_WARN, "Exception caught by PushMsgHandler: msg=" + e.Message);
 					}
 					continue;
 				}
@@ -68,13 +68,13 @@ namespace com.calvidor.safe.tcplink.api
 				{
 					if (mApiLogger != null)
 					{
-						mApiLogger.logMsg(3, "Null push message received!");
+						mApiLogger.logMsg(ApiLogger.LOG_LEVEL_WARN, "Null push message received!");
 					}
 					continue;
 				}
 				
 				/* terminate when CANCEL_MONITOR is received */
-				if (notif.getMsgType() == 61)
+				if (notif.getMsgType() == SafeTcpLinkApi.MSG_TYPE_QUIT)
 				{
 					break;
 				}
@@ -86,7 +86,7 @@ namespace com.calvidor.safe.tcplink.api
 						sb.Append("  rid=").Append(notif.getRid());
 						sb.Append("  seqno=").Append(notif.getSeqno());
 						sb.Append("  msg-len=").Append(notif.getMessage().Length);
-						mApiLogger.logMsg(1, sb.ToString());
+						mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, sb.ToString());
 					}
 					
 					/* notify the registered listener of the arrival of this push message */
@@ -103,7 +103,7 @@ namespace com.calvidor.safe.tcplink.api
 							sb.Append(" topic=").Append(notif.getTopic());
 							sb.Append("  rid=").Append(notif.getRid());
 							sb.Append("  err=").Append(e.Message);
-							mApiLogger.logMsg(4, sb.ToString());
+							mApiLogger.logMsg(ApiLogger.LOG_LEVEL_ERROR, sb.ToString());
 						}
 					}
 				}
@@ -111,7 +111,7 @@ namespace com.calvidor.safe.tcplink.api
 			
 			if (mApiLogger != null)
 			{
-				mApiLogger.logMsg(2, "PushMsgHandler ended.");
+				mApiLogger.logMsg(ApiLogger.LOG_LEVEL_INFO, "PushMsgHandler ended.");
 			}
 		}
 	}

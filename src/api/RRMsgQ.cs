@@ -65,7 +65,7 @@ namespace com.calvidor.safe.tcplink.api
 
 				/* put CANCEL response messages for each of them */
 				foreach (long seqno in seqnos) {
-					MsgBaseVo cancelmsg = new MsgBaseVo(61, seqno);
+					MsgBaseVo cancelmsg = new MsgBaseVo(SafeTcpLinkApi.MSG_TYPE_QUIT, seqno);
 					putRRMsg(seqno, cancelmsg);
 				}
 			}
@@ -130,7 +130,7 @@ namespace com.calvidor.safe.tcplink.api
 					{
 						if (SafeTcpLinkApi.getApiLogger() != null)
 						{
-							SafeTcpLinkApi.getApiLogger().logMsg(3, "waiting for response timed out: seqno=" + seqno + "  timeout=" + timeout + " ms");
+							SafeTcpLinkApi.getApiLogger().logMsg(ApiLogger.LOG_LEVEL_WARN, "waiting for response timed out: seqno=" + seqno + "  timeout=" + timeout + " ms");
 						}
 					}
 				}
@@ -169,7 +169,7 @@ namespace com.calvidor.safe.tcplink.api
 			{
 				if (SafeTcpLinkApi.getApiLogger() != null)
 				{
-					SafeTcpLinkApi.getApiLogger().logMsg(3, "Unexpected response message received: seqno=" + seqno);
+					SafeTcpLinkApi.getApiLogger().logMsg(ApiLogger.LOG_LEVEL_WARN, "Unexpected response message received: seqno=" + seqno);
 				}
 			}
 		}

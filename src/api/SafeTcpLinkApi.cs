@@ -290,15 +290,15 @@ namespace com.calvidor.safe.tcplink.api
 			byte[] buf = new byte[MSG_SYNC_REQ_BASE_LEN + idAry.Length + pwAry.Length];
 			for (int i=0; i<buf.Length; i++)
 			{
-				buf[i] = MSG_TYPE_QRCV_MSG;
+				buf[i] = (byte)' ';
 			}
-			Buffer.BlockCopy(SafeTcpLinkUtils.convertIntTo2Byte(idAry.Length), 0, buf, 0, 2);
-			Buffer.BlockCopy(idAry, 0, buf, 2, idAry.Length);
-			Buffer.BlockCopy(SafeTcpLinkUtils.convertIntTo2Byte(pwAry.Length), 0, buf, 2+idAry.Length, 2);
-			Buffer.BlockCopy(pwAry, 0, buf, 2+idAry.Length+2, pwAry.Length);
+			Buffer.BlockCopy(SafeTcpLinkUtils.convertIntTo2Byte(idAry.Length), 0, buf, 0, MSG_USER_ID_LEN_LEN);
+			Buffer.BlockCopy(idAry, 0, buf, MSG_USER_ID_LEN_LEN, idAry.Length);
+			Buffer.BlockCopy(SafeTcpLinkUtils.convertIntTo2Byte(pwAry.Length), 0, buf, MSG_USER_ID_LEN_LEN+idAry.Length, MSG_USER_PASSWORD_LEN_LEN);
+			Buffer.BlockCopy(pwAry, 0, buf, MSG_USER_ID_LEN_LEN+idAry.Length+MSG_USER_PASSWORD_LEN_LEN, pwAry.Length);
 
 			mSymKey = EncryptionUtils.generateKey();
-			Buffer.BlockCopy(mSymKey, 0, buf, 2+idAry.Length+2+pwAry.Length, mSymKey.Length);
+			Buffer.BlockCopy(mSymKey, 0, buf, MSG_USER_ID_LEN_LEN+idAry.Length+MSG_USER_PASSWORD_LEN_LEN+pwAry.Length, mSymKey.Length);
 			buf = EncryptionUtils.encrypt(EncryptionUtils.AES_KEY_ARY, buf);
 
 			long seqno = getSeqno();
@@ -579,7 +579,7 @@ namespace com.calvidor.safe.tcplink.api
 			if(resp.getMsgType() == MSG_TYPE_NACK)
 			{
 				int reason = ((NakRespMsgVo)resp).getReasonCode();
-				if(reason == 63101)
+				if(reason == SafeTcpLinkApiException.ERR_RECV_QMSG_TIMEOUT)
 				{  /* no message available */
 					return null;
 				}
@@ -591,7 +591,7 @@ namespace com.calvidor.safe.tcplink.api
 					mApiLogger.logMsg(ApiLogger.WARN, tmp.ToString());
 				}
 
-				if(reason == 63100)
+				if(reason == SafeTcpLinkApiException.ERR_INVALID_QNAME)
 				{
 					throw new SafeTcpLinkApiException("Queue not defined in server: qname=" + qname + "  reason-code="+reason, reason);
 				}
@@ -1168,7 +1168,7 @@ namespace com.calvidor.safe.tcplink.api
 			if(resp.getMsgType() == MSG_TYPE_NACK)
 			{
 				int reason = ((NakRespMsgVo)resp).getReasonCode();
-				if(reason == 63101)
+				if(reason == SafeTcpLinkApiException.ERR_RECV_QMSG_TIMEOUT)
 				{  /* no message available */
 					return null;
 				}
@@ -1181,7 +1181,7 @@ namespace com.calvidor.safe.tcplink.api
 					mApiLogger.logMsg(ApiLogger.DEBUG, tmp.ToString());
 				}
 
-				if(reason == 63100)
+				if(reason == SafeTcpLinkApiException.ERR_INVALID_QNAME)
 				{
 					throw new SafeTcpLinkApiException("Queue not defined in server: qname=" + qname + "  reason-code="+reason, reason);
 				}
@@ -1294,7 +1294,7 @@ namespace com.calvidor.safe.tcplink.api
 			if(resp.getMsgType() == MSG_TYPE_NACK)
 			{
 				int reason = ((NakRespMsgVo)resp).getReasonCode();
-				if(reason == 63101)
+				if(reason == SafeTcpLinkApiException.ERR_RECV_QMSG_TIMEOUT)
 				{  /* no message available */
 					return null;
 				}
@@ -1305,7 +1305,7 @@ namespace com.calvidor.safe.tcplink.api
 				{
 					mApiLogger.logMsg(ApiLogger.DEBUG, tmp.ToString());
 				}
-				if(reason == 63100)
+				if(reason == SafeTcpLinkApiException.ERR_INVALID_QNAME)
 				{
 					throw new SafeTcpLinkApiException("Queue not defined in server: qname=" + qname + "  reason-code="+reason, reason);
 				}

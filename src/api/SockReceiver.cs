@@ -87,32 +87,32 @@ namespace com.calvidor.safe.tcplink.api {
         /// Read message from the TCP stream.
         /// </summary>
         internal void exec () {
-            if (mApiLogger != null) mApiLogger.logMsg(2, "SockReceiver thread started.");
+            if (mApiLogger != null) mApiLogger.logMsg(ApiLogger.LOG_LEVEL_INFO, "SockReceiver thread started.");
             try {            
                 while (mApi.isConnected()) {
                     // Get one message (block till message is received)
-                    byte[] header = new byte[2];
+                    byte[] header = new byte[SafeTcpLinkApi.MSG_HEADER_LEN];
                     recvMsgFromSock(header);
                     // Check the first 2 bytes of the response message.
                     // NOTE: Always check this because API server may append some heart beat
                     //       messages at the beginning of the byte stream
-                    if (header[0] != (byte)0xEF || header[1] != (byte)0xEF) {
+                    if (header[0] != SafeTcpLinkApi.MSG_HEADER_BYTE || header[1] != SafeTcpLinkApi.MSG_HEADER_BYTE) {
                         if (mApiLogger != null) {
-                            mApiLogger.logMsg(4, "Invalid header read: header[0]=" + header[0] + "  header[1]=" + header[1]);
+                            mApiLogger.logMsg(ApiLogger.LOG_LEVEL_ERROR, "Invalid header read: header[0]=" + header[0] + "  header[1]=" + header[1]);
                         }
                         mApi.cleanup();
-                        throw new SocketException(64005);
+                        throw new SocketException(SafeTcpLinkApiException.ERR_SOCK_READ_FAILED);
                     }
 
-                    byte[] bMsgLen = new byte[2];
+                    byte[] bMsgLen = new byte[SafeTcpLinkApi.MSG_LEN_LEN];
                     recvMsgFromSock(bMsgLen);
                     int nFrameLen = SafeTcpLinkUtils.convert2ByteToInt(bMsgLen);
 
-                    byte[] bMsgType = new byte[1];
+                    byte[] bMsgType = new byte[SafeTcpLinkApi.MSG_TYPE_LEN];
                     recvMsgFromSock(bMsgType);
                     int nMsgType = (int) bMsgType[0];
 
-                    byte[] bSeqno = new byte[4];
+                    byte[] bSeqno = new byte[SafeTcpLinkApi.MSG_SEQNO_LEN];
                     recvMsgFromSock(bSeqno);
                     long nSeqno = SafeTcpLinkUtils.convert4ByteToLong(bSeqno);
 
@@ -121,8 +121,8 @@ namespace com.calvidor.safe.tcplink.api {
                     bool bCompleteMessage = true;
                     byte[] bTopic = null, bRid = null;
                     int nTopicLen = 0, nRidLen = 0;
-                    byte[] bTopicLen = new byte[2], bRidLen = new byte[2];
-                    byte[] bMsgTotalLen = new byte[4];
+                    byte[] bTopicLen = new byte[SafeTcpLinkApi.MSG_TOPIC_LEN_LEN], bRidLen = new byte[SafeTcpLinkApi.MSG_RID_LEN_LEN];
+                    byte[] bMsgTotalLen = new byte[SafeTcpLinkApi.MSG_NOF_MSG_LEN_LEN];
                     byte[] bMsg = null;
                     long nMsgTotalLen = 0;
                     int nMaxMsgLen = 0;
@@ -131,29 +131,29 @@ namespace com.calvidor.safe.tcplink.api {
 
                     switch (nMsgType) {
                         // Non NAK response
-                        case 6:
+                        case SafeTcpLinkApi.MSG_TYPE_ACK:
                             MsgBaseVo oNonNakResp = new MsgBaseVo(nMsgType, nSeqno);
                             mRRMsgRecvQ.putRRMsg(nSeqno, oNonNakResp);
                             break;
                         // Refuse response message
-                        case 7:
-                            byte[] bErrCode = new byte[2];
+                        case SafeTcpLinkApi.MSG_TYPE_NACK:
+                            byte[] bErrCode = new byte[SafeTcpLinkApi.MSG_REASON_CODE_LEN];
                             recvMsgFromSock(bErrCode);
                             int nErrCode = SafeTcpLinkUtils.convert2ByteToInt(bErrCode);
-                            NakRespMsgVo oRefuseResp = new NakRespMsgVo(7, nSeqno, nErrCode);
+                            NakRespMsgVo oRefuseResp = new NakRespMsgVo(SafeTcpLinkApi.MSG_TYPE_NACK, nSeqno, nErrCode);
                             mRRMsgRecvQ.putRRMsg(nSeqno, oRefuseResp);
                             break;
 
-                        case 23:
-                            byte[] bErrCode23 = new byte[4];
+                        case SafeTcpLinkApi.MSG_TYPE_NACK_EXT:
+                            byte[] bErrCode23 = new byte[SafeTcpLinkApi.MSG_REASON_CODE_EXT_LEN];
                             recvMsgFromSock(bErrCode23);
                             int nErrCode23 = (int) SafeTcpLinkUtils.convert4ByteToLong(bErrCode23);
-                            NakRespMsgVo oNakResp23 = new NakRespMsgVo(7, nSeqno, nErrCode23);
+                            NakRespMsgVo oNakResp23 = new NakRespMsgVo(SafeTcpLinkApi.MSG_TYPE_NACK, nSeqno, nErrCode23);
                             mRRMsgRecvQ.putRRMsg(nSeqno, oNakResp23);
                             break;
                         
                         // RR response
-                        case 10:
+                        case SafeTcpLinkApi.MSG_TYPE_SYNC_RESPONSE:
                             recvMsgFromSock(bFlags);
                             bEncrypted = (bFlags[0] == 1);
                             recvMsgFromSock(bFlags);
@@ -161,11 +161,11 @@ namespace com.calvidor.safe.tcplink.api {
                             recvMsgFromSock(bFlags);
                             bCompleteMessage = (bFlags[0] == 1);
 
-                            byte[] lenBuf10 = new byte[4];
+                            byte[] lenBuf10 = new byte[SafeTcpLinkApi.MSG_RR_MSG_LEN_LEN];
                             recvMsgFromSock(lenBuf10);
                             long nMsgLen = SafeTcpLinkUtils.convert4ByteToLong(lenBuf10);
                     
-                            nMaxMsgLen = nFrameLen - 18;
+                            nMaxMsgLen = nFrameLen - SafeTcpLinkApi.MSG_SYNC_RESP_BASE_LEN;
                             bMsg = new byte[nMaxMsgLen];
                             recvMsgFromSock(bMsg);
             
@@ -177,7 +177,7 @@ namespace com.calvidor.safe.tcplink.api {
                                         StringBuilder msg1 = new StringBuilder("The first packet of a long sync response message: seqno=").Append(nSeqno);
                                         msg1.Append("  len=").Append(nMsgLen);
                                         msg1.Append("  segmented-len=").Append(bMsg.Length);
-                                        mApiLogger.logMsg(1, msg1.ToString());
+                                        mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, msg1.ToString());
                                     }
                                     // First packet
                                     mIncompleteMsgMap.Add(nSeqno, new IncompleteMsgInfo(nMsgLen, bMsg));
@@ -187,7 +187,7 @@ namespace com.calvidor.safe.tcplink.api {
                                 if (mApiLogger != null) {
                                     StringBuilder msg2 = new StringBuilder("Append packet to the long sync response message: seqno=").Append(nSeqno);
                                     msg2.Append("  segmented-len=").Append(bMsg.Length);
-                                    mApiLogger.logMsg(1, msg2.ToString());
+                                    mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, msg2.ToString());
                                 }
                                 incompleteMsgInfo.appendMsg(bMsg);
                                 if (bCompleteMessage) {
@@ -195,7 +195,7 @@ namespace com.calvidor.safe.tcplink.api {
                                     if (mApiLogger != null) {
                                         StringBuilder msg1 = new StringBuilder("Receive long sync response message done: seqno=").Append(nSeqno);
                                         msg1.Append("  msg-len=").Append(incompleteMsgInfo.getMsg().Length);
-                                        mApiLogger.logMsg(1, msg1.ToString());
+                                        mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, msg1.ToString());
                                     }
                                     bMsg = incompleteMsgInfo.getMsg();
                                     mIncompleteMsgMap.Remove(nSeqno);
@@ -213,7 +213,7 @@ namespace com.calvidor.safe.tcplink.api {
                                     StringBuilder msg1 = new StringBuilder("Decompress sync response message succeeded: seqno=").Append(oSyncResp.getSeqno());
                                     msg1.Append("  msg-len=").Append(nMsgLenOld);
                                     msg1.Append("  uncompress-len=").Append(oSyncResp.getMsgTotalLen());
-                                    mApiLogger.logMsg(1, msg1.ToString());
+                                    mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, msg1.ToString());
                                 }
                             }
                             if (bEncrypted) {
@@ -223,29 +223,29 @@ namespace com.calvidor.safe.tcplink.api {
                                 } catch (Exception e) {
                                     StringBuilder msg1 = new StringBuilder("Decrypt sync response message failed: seqno=").Append(nSeqno);
                                     msg1.Append("  msg=").Append(e.Message);
-                                    if (mApiLogger != null) mApiLogger.logMsg(4, msg1.ToString());
+                                    if (mApiLogger != null) mApiLogger.logMsg(ApiLogger.LOG_LEVEL_ERROR, msg1.ToString());
                                     throw;
                                 }
                                 if (mApiLogger != null) {
                                     StringBuilder msg1 = new StringBuilder("Decrypt sync response message succeeded: seqno=").Append(nSeqno);
                                     msg1.Append("  msg-len=").Append(nMsgLenOld);
                                     msg1.Append("  decrypted-len=").Append(oSyncResp.getMsgTotalLen());
-                                    mApiLogger.logMsg(1, msg1.ToString());
+                                    mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, msg1.ToString());
                                 }
                             } 
                             mRRMsgRecvQ.putRRMsg(nSeqno, oSyncResp);
                             break;
 
-                        case 34:
-                            byte[] bMsgIdNumber = new byte[8];
+                        case SafeTcpLinkApi.MSG_TYPE_QMSG_ACK:
+                            byte[] bMsgIdNumber = new byte[SafeTcpLinkApi.MSG_QMSG_ID_LEN];
                             recvMsgFromSock(bMsgIdNumber);
                             QMsgAckVo oQMsgAck = new QMsgAckVo(nMsgType, nSeqno, SafeTcpLinkUtils.convert8ByteToLong(bMsgIdNumber));
                             mRRMsgRecvQ.putRRMsg(nSeqno, oQMsgAck);
                             break;
 
                         // Received queue message
-                        case 33:
-                        case 44:
+                        case SafeTcpLinkApi.MSG_TYPE_QMSG:
+                        case SafeTcpLinkApi.MSG_TYPE_QMSG_PROPERTY:
                             recvMsgFromSock(bFlags);
                             bEncrypted = (bFlags[0] == 1);
                             recvMsgFromSock(bFlags);
@@ -254,13 +254,13 @@ namespace com.calvidor.safe.tcplink.api {
                             bCompleteMessage = (bFlags[0] == 1);
 
                             // read rest of message
-                            bMsgIdNumber = new byte[8];
+                            bMsgIdNumber = new byte[SafeTcpLinkApi.MSG_QMSG_ID_LEN];
                             recvMsgFromSock(bMsgIdNumber);
 
                             recvMsgFromSock(bFlags);
                             int nPriority = (int)(bFlags[0]);
 
-                            byte[] bTtl = new byte[2];
+                            byte[] bTtl = new byte[SafeTcpLinkApi.MSG_QMSG_TTL_LEN];
                             recvMsgFromSock(bTtl);
 
                             recvMsgFromSock(bFlags);
@@ -271,19 +271,19 @@ namespace com.calvidor.safe.tcplink.api {
 
                             string sMsgProperty = null;
                             int nPropertyLen = 0;
-                            if (nMsgType == 44) {
-                                byte[] bPropertyLen = new byte[2];
+                            if (nMsgType == SafeTcpLinkApi.MSG_TYPE_QMSG_PROPERTY) {
+                                byte[] bPropertyLen = new byte[SafeTcpLinkApi.MSG_QMSG_PROPERTY_LEN_LEN];
                                 recvMsgFromSock(bPropertyLen);
                                 nPropertyLen = SafeTcpLinkUtils.convert2ByteToInt(bPropertyLen);
                                 byte[] bProperty = new byte[nPropertyLen];
                                 recvMsgFromSock(bProperty);
                                 sMsgProperty = Encoding.ASCII.GetString(bProperty);
-                                nMaxMsgLen = nFrameLen - 31 - 2 - nPropertyLen;
+                                nMaxMsgLen = nFrameLen - SafeTcpLinkApi.MSG_QMSG_BASE_LEN - SafeTcpLinkApi.MSG_QMSG_PROPERTY_LEN_LEN - nPropertyLen;
                             } else {
-                                nMaxMsgLen = nFrameLen - 31;
+                                nMaxMsgLen = nFrameLen - SafeTcpLinkApi.MSG_QMSG_BASE_LEN;
                             }
 
-                            byte[] bqLenBuf = new byte[4];
+                            byte[] bqLenBuf = new byte[SafeTcpLinkApi.MSG_QMSG_LEN_LEN];
                             recvMsgFromSock(bqLenBuf);
                             long nqMsgLen = SafeTcpLinkUtils.convert4ByteToLong(bqLenBuf);
 
@@ -298,7 +298,7 @@ namespace com.calvidor.safe.tcplink.api {
                                         StringBuilder msg1 = new StringBuilder("Receive the first packet of a long queue message: seqno=").Append(nSeqno);
                                         msg1.Append("  len=").Append(nqMsgLen);
                                         msg1.Append("  segmented-len=").Append(bqMsg.Length);
-                                        mApiLogger.logMsg(1, msg1.ToString());
+                                        mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, msg1.ToString());
                                     }
                                     // First packet
                                     mIncompleteMsgMap.Add(nSeqno, new IncompleteMsgInfo(nqMsgLen, bqMsg));
@@ -308,7 +308,7 @@ namespace com.calvidor.safe.tcplink.api {
                                 if (mApiLogger != null) {
                                     StringBuilder msg2 = new StringBuilder("Append packet to the long queue message: seqno=").Append(nSeqno);
                                     msg2.Append("  segmented-len=").Append(bqMsg.Length);
-                                    mApiLogger.logMsg(1, msg2.ToString());
+                                    mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, msg2.ToString());
                                 }
                                 incompleteMsgInfo.appendMsg(bqMsg);
                                 if (bCompleteMessage) {
@@ -316,7 +316,7 @@ namespace com.calvidor.safe.tcplink.api {
                                     if (mApiLogger != null) {
                                         StringBuilder msg1 = new StringBuilder("Receive long queue message done: seqno=").Append(nSeqno);
                                         msg1.Append("  msg-len=").Append(incompleteMsgInfo.getMsg().Length);
-                                        mApiLogger.logMsg(1, msg1.ToString());
+                                        mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, msg1.ToString());
                                     }
                                     bqMsg = incompleteMsgInfo.getMsg();
                                     mIncompleteMsgMap.Remove(nSeqno);
@@ -341,7 +341,7 @@ namespace com.calvidor.safe.tcplink.api {
                                     StringBuilder msg1 = new StringBuilder("Decompress queue message succeeded: seqno=").Append(qMsgVo.getSeqno());
                                     msg1.Append("  msg-len=").Append(nMsgLenOld);
                                     msg1.Append("  uncompress-len=").Append(qMsgVo.getMsgTotalLen());
-                                    mApiLogger.logMsg(1, msg1.ToString());
+                                    mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, msg1.ToString());
                                 }
                             }
                             if (bEncrypted) {
@@ -351,19 +351,19 @@ namespace com.calvidor.safe.tcplink.api {
                                 } catch (Exception e) {
                                     StringBuilder msg1 = new StringBuilder("Decrypt queue message failed: seqno=").Append(nSeqno);
                                     msg1.Append("  msg=").Append(e.Message);
-                                    if (mApiLogger != null) mApiLogger.logMsg(4, msg1.ToString());
+                                    if (mApiLogger != null) mApiLogger.logMsg(ApiLogger.LOG_LEVEL_ERROR, msg1.ToString());
                                     throw;
                                 }
                                 if (mApiLogger != null) {
                                     StringBuilder msg1 = new StringBuilder("Decrypt queue message succeeded: seqno=").Append(nSeqno);
                                     msg1.Append("  msg-len=").Append(nMsgLenOld);
                                     msg1.Append("  decrypted-len=").Append(qMsgVo.getMsgTotalLen());
-                                    mApiLogger.logMsg(1, msg1.ToString());
+                                    mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, msg1.ToString());
                                 }
                             } 
                             mRRMsgRecvQ.putRRMsg(nSeqno, qMsgVo);
                             break;
-                        case 8:
+                        case SafeTcpLinkApi.MSG_TYPE_NOTIFY:
                             recvMsgFromSock(bFlags);
                             bEncrypted = (bFlags[0] == 1);
                             recvMsgFromSock(bFlags);
@@ -400,7 +400,7 @@ namespace com.calvidor.safe.tcplink.api {
                                         StringBuilder msg1 = new StringBuilder("The first packet of a long NOF message: seqno=").Append(nSeqno);
                                         msg1.Append("  len=").Append(nMsgTotalLen);
                                         msg1.Append("  segmented-len=").Append(nMaxMsgLen);
-                                        mApiLogger.logMsg(1, msg1.ToString());
+                                        mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, msg1.ToString());
                                     }
                                     // First packet
                                     mIncompletePushMsgMap.Add(nSeqno, new IncompleteMsgInfo(nMsgTotalLen, bMsg));
@@ -410,7 +410,7 @@ namespace com.calvidor.safe.tcplink.api {
                                 if (mApiLogger != null) {
                                     StringBuilder msg2 = new StringBuilder("Append packet to the long NOF message: seqno=").Append(nSeqno);
                                     msg2.Append("  segmented-len=").Append(nMaxMsgLen);
-                                    mApiLogger.logMsg(1, msg2.ToString());
+                                    mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, msg2.ToString());
                                 }
                                 incompleteMsgInfo.appendMsg(bMsg);
                                 if (bCompleteMessage) {
@@ -418,7 +418,7 @@ namespace com.calvidor.safe.tcplink.api {
                                     if (mApiLogger != null) {
                                         StringBuilder msg1 = new StringBuilder("Receive long NOF message done: seqno=").Append(nSeqno);
                                         msg1.Append("  msg-len=").Append(incompleteMsgInfo.getMsg().Length);
-                                        mApiLogger.logMsg(1, msg1.ToString());
+                                        mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, msg1.ToString());
                                     }
                                     bMsg = incompleteMsgInfo.getMsg();
                                     mIncompletePushMsgMap.Remove(nSeqno);
@@ -438,7 +438,7 @@ namespace com.calvidor.safe.tcplink.api {
                                         StringBuilder msg1 = new StringBuilder("Decompress push message failed: seqno=").Append(nSeqno);
                                         msg1.Append("  msg-len=").Append(nMsgLenOld);
                                         msg1.Append("  error=").Append(e.Message);
-                                        mApiLogger.logMsg(4, msg1.ToString());
+                                        mApiLogger.logMsg(ApiLogger.LOG_LEVEL_ERROR, msg1.ToString());
                                     }
                                     break;
                                 }
@@ -446,7 +446,7 @@ namespace com.calvidor.safe.tcplink.api {
                                     StringBuilder msg1 = new StringBuilder("Decompress push message succeeded: seqno=").Append(nSeqno);
                                     msg1.Append("  msg-len=").Append(nMsgLenOld);
                                     msg1.Append("  uncompress-len=").Append(bMsg.Length);
-                                    mApiLogger.logMsg(1, msg1.ToString());
+                                    mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, msg1.ToString());
                                 }
                             }
                             // decrypt message if required
@@ -459,7 +459,7 @@ namespace com.calvidor.safe.tcplink.api {
                                         StringBuilder msg1 = new StringBuilder("Decrypt push message failed: seqno=").Append(nSeqno);
                                         msg1.Append("  msg-len=").Append(nMsgLenOld);
                                         msg1.Append("  error=").Append(e.Message);
-                                        mApiLogger.logMsg(4, msg1.ToString());
+                                        mApiLogger.logMsg(ApiLogger.LOG_LEVEL_ERROR, msg1.ToString());
                                     }
                                     break;
                                 }
@@ -467,7 +467,7 @@ namespace com.calvidor.safe.tcplink.api {
                                     StringBuilder msg1 = new StringBuilder("Decrypt push message succeeded: seqno=").Append(nSeqno);
                                     msg1.Append("  msg-len=").Append(nMsgLenOld);
                                     msg1.Append("  decrypted-len=").Append(bMsg.Length);
-                                    mApiLogger.logMsg(4, msg1.ToString());
+                                    mApiLogger.logMsg(ApiLogger.LOG_LEVEL_ERROR, msg1.ToString());
                                 }
                             } 
                             if (sTopic.Contains(";")) {
@@ -480,7 +480,7 @@ namespace com.calvidor.safe.tcplink.api {
                                         msg1.Append("  rid=").Append(oNofMsg.getRid());
                                         msg1.Append("  seqno=").Append(oNofMsg.getSeqno());
                                         msg1.Append("  msg-len=").Append(oNofMsg.getMessage().Length);
-                                        mApiLogger.logMsg(1, msg1.ToString());
+                                        mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, msg1.ToString());
                                     }
                                     mPushMsgQ.Enqueue(oNofMsg);
                                 }
@@ -492,17 +492,17 @@ namespace com.calvidor.safe.tcplink.api {
                                     msg1.Append("  rid=").Append(oNofMsg.getRid());
                                     msg1.Append("  seqno=").Append(oNofMsg.getSeqno());
                                     msg1.Append("  msg-len=").Append(oNofMsg.getMessage().Length);
-                                    mApiLogger.logMsg(1, msg1.ToString());
+                                    mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, msg1.ToString());
                                 }
                                 mPushMsgQ.Enqueue(oNofMsg);
                             }
                             break;
-                        case 38:
-                        case 40:
+                        case SafeTcpLinkApi.MSG_TYPE_QMSG_NOT_AVAILABLE:
+                        case SafeTcpLinkApi.MSG_TYPE_QMSG_LISTENER_RESET:
                             MsgBaseVo oAsyncRRAckResp = new MsgBaseVo(nMsgType, nSeqno);
                             mRRMsgRecvQ.putRRMsg(nSeqno, oAsyncRRAckResp);
                             break;
-                        case 12:
+                        case SafeTcpLinkApi.MSG_TYPE_ASYNC_MSG:
                             recvMsgFromSock(bFlags);
                             bEncrypted = (bFlags[0] == 1);
                             recvMsgFromSock(bFlags);
@@ -532,7 +532,7 @@ namespace com.calvidor.safe.tcplink.api {
                                         StringBuilder msg1 = new StringBuilder("The first packet of a long RR message: seqno=").Append(nSeqno);
                                         msg1.Append("  len=").Append(nMsgTotalLen);
                                         msg1.Append("  segmented-len=").Append(nMaxMsgLen);
-                                        mApiLogger.logMsg(1, msg1.ToString());
+                                        mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, msg1.ToString());
                                     }
                                     // First packet
                                     mIncompletePushMsgMap.Add(nSeqno, new IncompleteMsgInfo(nMsgTotalLen, bMsg));
@@ -545,7 +545,7 @@ namespace com.calvidor.safe.tcplink.api {
                                     if (mApiLogger != null) {
                                         StringBuilder msg1 = new StringBuilder("Receive long RR message done: seqno=").Append(nSeqno);
                                         msg1.Append("  msg-len=").Append(incompleteMsgInfo.getMsg().Length);
-                                        mApiLogger.logMsg(1, msg1.ToString());
+                                        mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, msg1.ToString());
                                     }
                                     bMsg = incompleteMsgInfo.getMsg();
                                     mIncompletePushMsgMap.Remove(nSeqno);
@@ -554,7 +554,7 @@ namespace com.calvidor.safe.tcplink.api {
                                     if (mApiLogger != null) {
                                         StringBuilder msg1 = new StringBuilder("Append packet to the long RR message: seqno=").Append(nSeqno);
                                         msg1.Append("  segmented-len=").Append(nMaxMsgLen);
-                                        mApiLogger.logMsg(1, msg1.ToString());
+                                        mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, msg1.ToString());
                                     }
                                     break;
                                 }
@@ -569,14 +569,14 @@ namespace com.calvidor.safe.tcplink.api {
                                 } catch (Exception e) {
                                     StringBuilder msg1 = new StringBuilder("Decompress async message failed: seqno=").Append(nSeqno);
                                     msg1.Append("  msg=").Append(e.Message);
-                                    if (mApiLogger != null) mApiLogger.logMsg(1, msg1.ToString());
+                                    if (mApiLogger != null) mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, msg1.ToString());
                                     break;
                                 }
                                 if (mApiLogger != null) {
                                     StringBuilder msg1 = new StringBuilder("Decompress async message succeeded: seqno=").Append(nSeqno);
                                     msg1.Append("  msg-len=").Append(nMsgLenOld);
                                     msg1.Append("  uncompress-len=").Append(oAsyncRRMsg.getMsgTotalLen());
-                                    mApiLogger.logMsg(1, msg1.ToString());
+                                    mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, msg1.ToString());
                                 }
                             }
 
@@ -588,35 +588,35 @@ namespace com.calvidor.safe.tcplink.api {
                                 } catch (Exception e) {
 			                        StringBuilder msg1 = new StringBuilder("Decrypt async message failed: seqno=").Append(nSeqno);
 			                        msg1.Append("  msg=").Append(e.Message);
-			                        if (mApiLogger != null) mApiLogger.logMsg(1, msg1.ToString());
+			                        if (mApiLogger != null) mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, msg1.ToString());
                                     break;
                                 }
                                 if (mApiLogger != null) {
 			                        StringBuilder msg1 = new StringBuilder("Decrypt sync request message succeeded: seqno=").Append(nSeqno);
 			                        msg1.Append("  msg-len=").Append(nMsgLenOld);
 			                        msg1.Append("  decrypted-len=").Append(oAsyncRRMsg.getMsgTotalLen());
-			                        mApiLogger.logMsg(1, msg1.ToString());
+			                        mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, msg1.ToString());
                                 }
                             }
                             mAsyncMsgQ.Enqueue(oAsyncRRMsg);
                             break;
                         default:
                             if (mApiLogger != null) {
-                                mApiLogger.logMsg(3, "Unknown message type received: type=" + nMsgType);
+                                mApiLogger.logMsg(ApiLogger.LOG_LEVEL_WARN, "Unknown message type received: type=" + nMsgType);
                             }
-                            recvMsgFromSock(new byte[nFrameLen - 11]);
+                            recvMsgFromSock(new byte[nFrameLen - SafeTcpLinkApi.MSG_BASE_LEN]);
                             break;
                     }
 
                     // Get trailer
-                    byte[] trailer = new byte[2];
+                    byte[] trailer = new byte[SafeTcpLinkApi.MSG_TRAILER_LEN];
                     recvMsgFromSock(trailer);
-                    if (trailer[0] != (byte)0xFE || trailer[1] != (byte)0xFE) {
+                    if (trailer[0] != SafeTcpLinkApi.MSG_TRAILER_BYTE || trailer[1] != SafeTcpLinkApi.MSG_TRAILER_BYTE) {
                         if (mApiLogger != null) {
-                            mApiLogger.logMsg(4, "Invalid trailer read: trailer[0]=" + trailer[0] + "  trailer[1]=" + trailer[1]);
+                            mApiLogger.logMsg(ApiLogger.LOG_LEVEL_ERROR, "Invalid trailer read: trailer[0]=" + trailer[0] + "  trailer[1]=" + trailer[1]);
                         }
                         mApi.cleanup();
-                        throw new SocketException(64005);
+                        throw new SocketException(SafeTcpLinkApiException.ERR_SOCK_READ_FAILED);
                     }
 
                     // record the time stamp of the last message
@@ -626,11 +626,11 @@ namespace com.calvidor.safe.tcplink.api {
                 mRRMsgRecvQ.cleanup();
                 if (mIsTerminated) {
                     if (mApiLogger != null) {
-                        mApiLogger.logMsg(2, "Terminating SockReiver.");
+                        mApiLogger.logMsg(ApiLogger.LOG_LEVEL_INFO, "Terminating SockReiver.");
                     }
                 } else {                    
                     if (mApiLogger != null) {
-                        mApiLogger.logMsg(4, "Exception raised while receiving message: msg=" + e.Message);
+                        mApiLogger.logMsg(ApiLogger.LOG_LEVEL_ERROR, "Exception raised while receiving message: msg=" + e.Message);
                     }                    
                     bool needNotify = mApi.getOnExceptionToken();
                     if (!mIsTerminated && mExceptionListener != null && needNotify) {
@@ -639,7 +639,7 @@ namespace com.calvidor.safe.tcplink.api {
                     mApi.cleanup();
                 }
             } finally {
-                if (mApiLogger != null) mApiLogger.logMsg(2, "SockReceiver thread ended.");
+                if (mApiLogger != null) mApiLogger.logMsg(ApiLogger.LOG_LEVEL_INFO, "SockReceiver thread ended.");
             }
         } // exec()
 
@@ -654,7 +654,7 @@ namespace com.calvidor.safe.tcplink.api {
             while (nTotalBytesRead < nMsgLen) {
                 nBytesRead = mInStream.Read(msg, nTotalBytesRead, nMsgLen - nTotalBytesRead);
                 if (nBytesRead <= 0) {
-                    throw new SocketException(64005);
+                    throw new SocketException(SafeTcpLinkApiException.ERR_SOCK_READ_FAILED);
                 }
                 nTotalBytesRead += nBytesRead;
             }

@@ -39,7 +39,7 @@ namespace com.calvidor.safe.tcplink.api
         {
             if (mApiLogger != null)
             {
-                mApiLogger.logMsg(2, "SockSender thread stareted.");
+                mApiLogger.logMsg(ApiLogger.LOG_LEVEL_INFO, "SockSender thread stareted.");
             }
 
             // The alive-check interval is configured in seconds and the dequeue timeout is in
@@ -59,14 +59,14 @@ namespace com.calvidor.safe.tcplink.api
                         if (mApiLogger != null)
                         {
                             string msg = null;
-                            if (vo == null || vo.getMsgType() == 61)
+                            if (vo == null || vo.getMsgType() == SafeTcpLinkApi.MSG_TYPE_QUIT)
                             {
                                 msg = "terminating SockSender.";
                             } else
                             {
                                 msg = "Connection reset while sending sync request: seqno=" + vo.getSeqno();
                             }
-                            mApiLogger.logMsg(3, msg);
+                            mApiLogger.logMsg(ApiLogger.LOG_LEVEL_WARN, msg);
                         }
                         break;
                     }
@@ -85,10 +85,10 @@ namespace com.calvidor.safe.tcplink.api
                             mRcvMsgQ.setRequestor(this, seqno);
                             // Type 5 with length 11 is a header-only frame: 2 start bytes + 2
                             // length bytes + 1 type byte + 4 seqno bytes + 2 end bytes = 11.
-                            writeMsg2Sock(5, 11, seqno, null);
+                            writeMsg2Sock(SafeTcpLinkApi.MSG_TYPE_ALIVE_CHECK, SafeTcpLinkApi.MSG_BASE_LEN, seqno, null);
                             if (mApiLogger != null)
                             {
-                                mApiLogger.logMsg(1,
+                                mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG,
                                     "Alive check message sent: loop-count=" + (i + 1) + "  seqno=" + seqno);
                             }
                             MsgBaseVo retVo = mRcvMsgQ.getRRMsg(this, seqno, interval);
@@ -98,7 +98,7 @@ namespace com.calvidor.safe.tcplink.api
                             }
                             if (mApiLogger != null)
                             {
-                                mApiLogger.logMsg(1,
+                                mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG,
                                     "Alive check ack received: seqno=" + seqno);
                             }
                             mApi.updateTimeStamp();
@@ -114,19 +114,19 @@ namespace com.calvidor.safe.tcplink.api
 
                     switch (vo.getMsgType())
                     {
-                        case 1:
+                        case SafeTcpLinkApi.MSG_TYPE_CONNECT:
                             ConnReqMsgVo c_req = (ConnReqMsgVo)vo;
                             // The 11-byte framing overhead is added to the connection payload
                             // length, so a 40-byte payload gives a length of 51.
-                            int req_len = 11 + c_req.getMsgLen();
+                            int req_len = SafeTcpLinkApi.MSG_BASE_LEN + c_req.getMsgLen();
                             writeMsg2Sock(c_req.getMsgType(), req_len, c_req.getSeqno(), c_req.getConnMsg());
                             break;
 
-                        case 4:
-                            writeMsg2Sock(vo.getMsgType(), 11, vo.getSeqno(), null);
+                        case SafeTcpLinkApi.MSG_TYPE_DISCONNECT:
+                            writeMsg2Sock(vo.getMsgType(), SafeTcpLinkApi.MSG_BASE_LEN, vo.getSeqno(), null);
                             break;
 
-                        case 9:
+                        case SafeTcpLinkApi.MSG_TYPE_SYNC_REQUEST:
                             RRMsgVo rr_vo = (RRMsgVo)vo;
                             // Encryption runs before compression. getMsgTotalLen() afterwards
                             // reflects the transformed payload, and that is the length the
@@ -143,7 +143,7 @@ namespace com.calvidor.safe.tcplink.api
                                         StringBuilder sb = new StringBuilder("Encrypt sync request succeeded: seqno=").Append(rr_vo.getSeqno());
                                         sb.Append("  msg-len=").Append(save_len);
                                         sb.Append("  encrypted-len=").Append(rr_vo.getMsgTotalLen());
-                                        mApiLogger.logMsg(1, sb.ToString());
+                                        mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, sb.ToString());
                                     }
                                 }
                                 catch (Exception e)
@@ -153,7 +153,7 @@ namespace com.calvidor.safe.tcplink.api
                                         StringBuilder sb = new StringBuilder("Encrypt sync request failed and dropped: seqno=").Append(rr_vo.getSeqno());
                                         sb.Append("  msg-len=").Append(save_len);
                                         sb.Append("  msg=").Append(e.Message);
-                                        mApiLogger.logMsg(3, sb.ToString());
+                                        mApiLogger.logMsg(ApiLogger.LOG_LEVEL_WARN, sb.ToString());
                                     }
                                     break;
                                 }
@@ -169,7 +169,7 @@ namespace com.calvidor.safe.tcplink.api
                                         StringBuilder sb = new StringBuilder("Compress sync request succeeded: seqno=").Append(rr_vo.getSeqno());
                                         sb.Append("  msg-len=").Append(save_len);
                                         sb.Append("  compressed-len=").Append(rr_vo.getMsgTotalLen());
-                                        mApiLogger.logMsg(1, sb.ToString());
+                                        mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, sb.ToString());
                                     }
                                 }
                                 catch (Exception e)
@@ -179,7 +179,7 @@ namespace com.calvidor.safe.tcplink.api
                                         StringBuilder sb = new StringBuilder("Compress sync request failed and dropped: seqno=").Append(rr_vo.getSeqno());
                                         sb.Append("  msg-len=").Append(save_len);
                                         sb.Append("  msg=").Append(e.Message);
-                                        mApiLogger.logMsg(3, sb.ToString());
+                                        mApiLogger.logMsg(ApiLogger.LOG_LEVEL_WARN, sb.ToString());
                                     }
                                     break;
                                 }
@@ -198,9 +198,9 @@ namespace com.calvidor.safe.tcplink.api
                             while (seg_pos < rr_vo.getMsgTotalLen())
                             {
                                 int len = (int)(rr_vo.getMsgTotalLen() - seg_pos);
-                                if (len > 32511)
+                                if (len > SafeTcpLinkApi.MAX_PACKET_SIZE)
                                 {
-                                    len = 32511;
+                                    len = SafeTcpLinkApi.MAX_PACKET_SIZE;
                                 } else
                                 {
                                     eom = 1;
@@ -208,13 +208,13 @@ namespace com.calvidor.safe.tcplink.api
 
                                 if (mApiLogger != null)
                                 {
-                                    if (rr_vo.getMsgTotalLen() > 32511)
+                                    if (rr_vo.getMsgTotalLen() > SafeTcpLinkApi.MAX_PACKET_SIZE)
                                     {
-                                        mApiLogger.logMsg(1, "Sending segmented RR message: seqno=" + rr_vo.getSeqno()
+                                        mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, "Sending segmented RR message: seqno=" + rr_vo.getSeqno()
                                         + "  msg-len=" + rr_vo.getMsgTotalLen() + "  segmented-len=" + len);
                                     } else
                                     {
-                                        mApiLogger.logMsg(1, "Sending RR message..." + "seqno="
+                                        mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, "Sending RR message..." + "seqno="
                                             + rr_vo.getSeqno() + "  msg-len=" + rr_vo.getMsgTotalLen());
                                     }
                                 }
@@ -223,23 +223,23 @@ namespace com.calvidor.safe.tcplink.api
                                 Array.Copy(rr_vo.getMessage(), seg_pos, seg_msg, 0, len);
                                 // The frame length is 20 fixed bytes plus the saclet id's UTF-8
                                 // byte count plus the segment length.
-                                writeRRMsg2Sock(vo.getMsgType(), 20 + Encoding.UTF8.GetByteCount(rr_vo.getSacletId()) + len, rr_vo.getSeqno(),
+                                writeRRMsg2Sock(vo.getMsgType(), SafeTcpLinkApi.MSG_SYNC_REQ_BASE_LEN + Encoding.UTF8.GetByteCount(rr_vo.getSacletId()) + len, rr_vo.getSeqno(),
                                     compress, encrypt, eom, rr_vo.getSacletId(), rr_vo.getMsgTotalLen(), seg_msg);
                                 seg_pos += len;
                             }
                             break;
 
-                        case 61:
+                        case SafeTcpLinkApi.MSG_TYPE_QUIT:
                             if (mApiLogger != null)
                             {
-                                mApiLogger.logMsg(2, "Terminating SockSender.");
+                                mApiLogger.logMsg(ApiLogger.LOG_LEVEL_INFO, "Terminating SockSender.");
                             }
                             // Type 61 is the shutdown signal. It cleans up the send queue and
                             // ends this thread.
                             mSndMsgQ.cleanup();
                             return;
 
-                        case 31:
+                        case SafeTcpLinkApi.MSG_TYPE_QSND_MSG:
                             QSndMsgVo qs_vo = (QSndMsgVo)vo;
                             string properties = qs_vo.getMsgProperty();
                             byte[] prop_bytes = null;
@@ -261,7 +261,7 @@ namespace com.calvidor.safe.tcplink.api
                                         StringBuilder sb = new StringBuilder("Encrypt sync request succeeded: seqno=").Append(qs_vo.getSeqno());
                                         sb.Append("  msg-len=").Append(save_len);
                                         sb.Append("  encrypted-len=").Append(qs_vo.getMsgTotalLen());
-                                        mApiLogger.logMsg(1, sb.ToString());
+                                        mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, sb.ToString());
                                     }
                                 }
                                 catch (Exception e)
@@ -271,7 +271,7 @@ namespace com.calvidor.safe.tcplink.api
                                         StringBuilder sb = new StringBuilder("Encrypt send queue message failed and dropped: seqno=").Append(qs_vo.getSeqno());
                                         sb.Append("  msg-len=").Append(save_len);
                                         sb.Append("  msg=").Append(e.Message);
-                                        mApiLogger.logMsg(3, sb.ToString());
+                                        mApiLogger.logMsg(ApiLogger.LOG_LEVEL_WARN, sb.ToString());
                                     }
                                     break;
                                 }
@@ -290,7 +290,7 @@ namespace com.calvidor.safe.tcplink.api
                                         StringBuilder sb = new StringBuilder("Compress sync request succeeded: seqno=").Append(qs_vo.getSeqno());
                                         sb.Append("  msg-len=").Append(save_len);
                                         sb.Append("  compressed-len=").Append(qs_vo.getMsgTotalLen());
-                                        mApiLogger.logMsg(1, sb.ToString());
+                                        mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, sb.ToString());
                                     }
                                 }
                                 catch (IOException e)
@@ -300,7 +300,7 @@ namespace com.calvidor.safe.tcplink.api
                                         StringBuilder sb = new StringBuilder("Compress send queue message failed and dropped: seqno=").Append(qs_vo.getSeqno());
                                         sb.Append("  msg-len=").Append(save_len);
                                         sb.Append("  msg=").Append(e.Message);
-                                        mApiLogger.logMsg(3, sb.ToString());
+                                        mApiLogger.logMsg(ApiLogger.LOG_LEVEL_WARN, sb.ToString());
                                     }
                                     break;
                                 }
@@ -316,9 +316,9 @@ namespace com.calvidor.safe.tcplink.api
                             while (qs_seg_pos < qs_vo.getMsgTotalLen())
                             {
                                 int len = (int)(qs_vo.getMsgTotalLen() - qs_seg_pos);
-                                if (len > 32511)
+                                if (len > SafeTcpLinkApi.MAX_PACKET_SIZE)
                                 {
-                                    len = 32511;
+                                    len = SafeTcpLinkApi.MAX_PACKET_SIZE;
                                 } else
                                 {
                                     qs_eom = 1;
@@ -326,12 +326,12 @@ namespace com.calvidor.safe.tcplink.api
 
                                 if (mApiLogger != null)
                                 {
-                                    if (qs_vo.getMsgTotalLen() > 32511)
+                                    if (qs_vo.getMsgTotalLen() > SafeTcpLinkApi.MAX_PACKET_SIZE)
                                     {
                                         StringBuilder sb = new StringBuilder("Sending segmented queue message: seqno=").Append(qs_vo.getSeqno());
                                         sb.Append("  msg-len=").Append(qs_vo.getMsgTotalLen());
                                         sb.Append("  segmented-len=").Append(len);
-                                        mApiLogger.logMsg(1, sb.ToString());
+                                        mApiLogger.logMsg(ApiLogger.LOG_LEVEL_DEBUG, sb.ToString());
                                     }
                                 }
                                 qs_seg_msg = new byte[len];
@@ -340,7 +340,7 @@ namespace com.calvidor.safe.tcplink.api
                                 // 24 is the fixed header and trailer of a queue frame, counted
                                 // before the name, the optional properties and the segment. A
                                 // 5-byte name with a 100-byte segment and no properties gives 129.
-                                int total_len = 24 + qnameData.Length + len;
+                                int total_len = SafeTcpLinkApi.MSG_QSND_MSG_BASE_LEN + qnameData.Length + len;
                                 if (properties != null)
                                 {
                                     total_len += 2 + prop_bytes.Length;
@@ -349,15 +349,15 @@ namespace com.calvidor.safe.tcplink.api
                                 BinaryWriter writer = new BinaryWriter(outS);
                                 try
                                 {
-                                    writer.Write((byte)239);
-                                    writer.Write((byte)239);
+                                    writer.Write(SafeTcpLinkApi.MSG_HEADER_BYTE);
+                                    writer.Write(SafeTcpLinkApi.MSG_HEADER_BYTE);
                                     writer.Write(SafeTcpLinkUtils.convertIntTo2Byte(total_len));
                                     if (properties == null)
                                     {
-                                        writer.Write((byte)31);
+                                        writer.Write((byte)SafeTcpLinkApi.MSG_TYPE_QSND_MSG);
                                     }
                                     else {
-                                        writer.Write((byte)42);
+                                        writer.Write((byte)SafeTcpLinkApi.MSG_TYPE_QSND_PROPERTY_MSG);
                                     }
                                     writer.Write(SafeTcpLinkUtils.convertLongTo4Byte(qs_vo.getSeqno()));
                                     writer.Write((byte)qs_encrypt);
@@ -378,8 +378,8 @@ namespace com.calvidor.safe.tcplink.api
                                     }
                                     writer.Write(SafeTcpLinkUtils.convertLongTo4Byte(qs_vo.getMsgTotalLen()));
                                     writer.Write(qs_seg_msg);
-                                    writer.Write((byte)254);
-                                    writer.Write((byte)254);
+                                    writer.Write(SafeTcpLinkApi.MSG_TRAILER_BYTE);
+                                    writer.Write(SafeTcpLinkApi.MSG_TRAILER_BYTE);
                                     byte[] wdata = outS.ToArray();
                                     mOutStream.Write(wdata, 0, wdata.Length);
                                     mOutStream.Flush();
@@ -392,25 +392,25 @@ namespace com.calvidor.safe.tcplink.api
                             }
                             break;
 
-                        case 32:
-                        case 37:
-                        case 41:
-                        case 43:
-                        case 45:
-                        case 46:
-                        case 47:
+                        case SafeTcpLinkApi.MSG_TYPE_QRCV_MSG:
+                        case SafeTcpLinkApi.MSG_TYPE_QRCV_MSG_NOWAIT:
+                        case SafeTcpLinkApi.MSG_TYPE_QRCV_MSG_PIGGYBACK:
+                        case SafeTcpLinkApi.MSG_TYPE_QRCV_SELECTOR_MSG:
+                        case SafeTcpLinkApi.MSG_TYPE_QRCV_SELECTOR_MSG_NOWAIT:
+                        case SafeTcpLinkApi.MSG_TYPE_QRCV_SELECTOR_MSG_PIGGYBACK:
+                        case SafeTcpLinkApi.MSG_TYPE_QRCV_SELECTOR_MSG_NOWAIT_LISTENER:
                             QRcvMsgVo qr_vo = (QRcvMsgVo)vo;
                             MemoryStream outS2 = new MemoryStream();
                             BinaryWriter writer2 = new BinaryWriter(outS2);
                             try
                             {
-                                writer2.Write((byte)239);
-                                writer2.Write((byte)239);
+                                writer2.Write(SafeTcpLinkApi.MSG_HEADER_BYTE);
+                                writer2.Write(SafeTcpLinkApi.MSG_HEADER_BYTE);
                                 int total_len = 0;
                                 // Types 41 and 46 reserve 8 more bytes than the others (24 versus
                                 // 16) for the 8-byte piggyback id they write.
-                                if (vo.getMsgType() == 41
-                                    || vo.getMsgType() == 46) {
+                                if (vo.getMsgType() == SafeTcpLinkApi.MSG_TYPE_QRCV_MSG_PIGGYBACK
+                                    || vo.getMsgType() == SafeTcpLinkApi.MSG_TYPE_QRCV_SELECTOR_MSG_PIGGYBACK) {
                                     // The queue name is counted in chars and written as ASCII, so
                                     // the length matches the bytes only for ASCII names.
                                     total_len = 24 + qr_vo.getQName().Length;
@@ -432,7 +432,7 @@ namespace com.calvidor.safe.tcplink.api
                                 writer2.Write(SafeTcpLinkUtils.convertLongTo4Byte(qr_vo.getSeqno()));
                                 writer2.Write(SafeTcpLinkUtils.convertIntTo2Byte(qr_vo.getTimeout()));
                                 writer2.Write((byte)qr_vo.getAcknowledgeMode());
-                                if (vo.getMsgType() == 41 || vo.getMsgType() == 46)
+                                if (vo.getMsgType() == SafeTcpLinkApi.MSG_TYPE_QRCV_MSG_PIGGYBACK || vo.getMsgType() == SafeTcpLinkApi.MSG_TYPE_QRCV_SELECTOR_MSG_PIGGYBACK)
                                 {
                                     writer2.Write(SafeTcpLinkUtils.convertLongTo8Byte(qr_vo.getPiggybackMsgId()));
                                 }
@@ -443,8 +443,8 @@ namespace com.calvidor.safe.tcplink.api
                                     writer2.Write(SafeTcpLinkUtils.convertIntTo2Byte(msgSelectorBytes.Length));
                                     writer2.Write(msgSelectorBytes);
                                 }
-                                writer2.Write((byte)254);
-                                writer2.Write((byte)254);
+                                writer2.Write(SafeTcpLinkApi.MSG_TRAILER_BYTE);
+                                writer2.Write(SafeTcpLinkApi.MSG_TRAILER_BYTE);
                                 byte[] wdata = outS2.ToArray();
                                 mOutStream.Write(wdata, 0, wdata.Length);
                                 mOutStream.Flush();
@@ -455,7 +455,7 @@ namespace com.calvidor.safe.tcplink.api
                             }
                             break;
 
-                        case 35:
+                        case SafeTcpLinkApi.MSG_TYPE_QMSG_COMMIT:
                             byte[] cq_name = Encoding.ASCII.GetBytes(((InstructQMsgVo)vo).getQName());
                             byte[] cq_body = new byte[2 + cq_name.Length];
                             Array.Copy(SafeTcpLinkUtils.convertIntTo2Byte(cq_name.Length), 0, cq_body, 0, 2);
@@ -464,7 +464,7 @@ namespace com.calvidor.safe.tcplink.api
                             writeMsg2Sock(vo.getMsgType(), 13 + cq_name.Length, vo.getSeqno(), cq_body);
                             break;
 
-                        case 39:
+                        case SafeTcpLinkApi.MSG_TYPE_QMSG_RESET_LISTENER_REQ:
                             ResetQListenerMsgVo rq_vo = (ResetQListenerMsgVo)vo;
                             byte[] rq_name = Encoding.ASCII.GetBytes(rq_vo.getQName());
                             byte[] rq_body = new byte[7 + rq_name.Length];
@@ -477,8 +477,8 @@ namespace com.calvidor.safe.tcplink.api
                             writeMsg2Sock(vo.getMsgType(), 18 + rq_name.Length, vo.getSeqno(), rq_body);
                             break;
 
-                        case 2:
-                        case 3:
+                        case SafeTcpLinkApi.MSG_TYPE_SUBSCRIBE:
+                        case SafeTcpLinkApi.MSG_TYPE_UNSUBSCRIBE:
                             SubscribeReqMsgVo sreq_vo = (SubscribeReqMsgVo)vo;
                             writeSubUnsubMsg(vo.getMsgType(), vo.getSeqno(),
                                 Encoding.ASCII.GetBytes(sreq_vo.getRid()), Encoding.ASCII.GetBytes(sreq_vo.getDest()));
@@ -487,7 +487,7 @@ namespace com.calvidor.safe.tcplink.api
                         default:
                             if (mApiLogger != null)
                             {
-                                mApiLogger.logMsg(3, "Unknown message type in send queue: type=" + vo.getMsgType());
+                                mApiLogger.logMsg(ApiLogger.LOG_LEVEL_WARN, "Unknown message type in send queue: type=" + vo.getMsgType());
                             }
                             break;
                     }
@@ -496,7 +496,7 @@ namespace com.calvidor.safe.tcplink.api
             {
                 if (mApiLogger != null)
                 {
-                    mApiLogger.logMsg(4, "Exception raised while sending message: msg=" + e.Message);
+                    mApiLogger.logMsg(ApiLogger.LOG_LEVEL_ERROR, "Exception raised while sending message: msg=" + e.Message);
                 }
                 bool on_exception_flag = mApi.getOnExceptionToken();
                 if (mExceptionListener != null && on_exception_flag)
@@ -507,7 +507,7 @@ namespace com.calvidor.safe.tcplink.api
             }
             if (mApiLogger != null)
             {
-                mApiLogger.logMsg(2, "SockSender thread ended.");
+                mApiLogger.logMsg(ApiLogger.LOG_LEVEL_INFO, "SockSender thread ended.");
             }
         }
 
@@ -522,8 +522,8 @@ namespace com.calvidor.safe.tcplink.api
             BinaryWriter writer = new BinaryWriter(outS);
             try
             {
-                writer.Write((byte)239);
-                writer.Write((byte)239);
+                writer.Write(SafeTcpLinkApi.MSG_HEADER_BYTE);
+                writer.Write(SafeTcpLinkApi.MSG_HEADER_BYTE);
                 writer.Write(SafeTcpLinkUtils.convertIntTo2Byte(len));
                 writer.Write((byte)type);
                 writer.Write(SafeTcpLinkUtils.convertLongTo4Byte(seqno));
@@ -531,8 +531,8 @@ namespace com.calvidor.safe.tcplink.api
                 {
                     writer.Write(msg);
                 }
-                writer.Write((byte)254);
-                writer.Write((byte)254);
+                writer.Write(SafeTcpLinkApi.MSG_TRAILER_BYTE);
+                writer.Write(SafeTcpLinkApi.MSG_TRAILER_BYTE);
                 byte[] wdata = outS.ToArray();
                 mOutStream.Write(wdata, 0, wdata.Length);
                 mOutStream.Flush();
@@ -552,8 +552,8 @@ namespace com.calvidor.safe.tcplink.api
             BinaryWriter writer = new BinaryWriter(outS);
             try
             {
-                writer.Write((byte)239);
-                writer.Write((byte)239);
+                writer.Write(SafeTcpLinkApi.MSG_HEADER_BYTE);
+                writer.Write(SafeTcpLinkApi.MSG_HEADER_BYTE);
                 writer.Write(SafeTcpLinkUtils.convertIntTo2Byte(len));
                 writer.Write((byte)type);
                 writer.Write(SafeTcpLinkUtils.convertLongTo4Byte(seqno));
@@ -565,8 +565,8 @@ namespace com.calvidor.safe.tcplink.api
                 writer.Write(Encoding.UTF8.GetBytes(saclet_id));
                 writer.Write(SafeTcpLinkUtils.convertLongTo4Byte(rr_msg_len));
                 writer.Write(msg);
-                writer.Write((byte)254);
-                writer.Write((byte)254);
+                writer.Write(SafeTcpLinkApi.MSG_TRAILER_BYTE);
+                writer.Write(SafeTcpLinkApi.MSG_TRAILER_BYTE);
                 byte[] wdata = outS.ToArray();
                 mOutStream.Write(outS.ToArray(), 0, wdata.Length);
                 mOutStream.Flush();
@@ -593,9 +593,9 @@ namespace com.calvidor.safe.tcplink.api
             BinaryWriter writer = new BinaryWriter(outS);
             try
             {
-                writer.Write((byte)239);
-                writer.Write((byte)239);
-                int total_len = 15 + rid.Length + topic.Length;
+                writer.Write(SafeTcpLinkApi.MSG_HEADER_BYTE);
+                writer.Write(SafeTcpLinkApi.MSG_HEADER_BYTE);
+                int total_len = SafeTcpLinkApi.MSG_SUBSCRIBE_BASE_LEN + rid.Length + topic.Length;
                 writer.Write(SafeTcpLinkUtils.convertIntTo2Byte(total_len));
                 writer.Write((byte)type);
                 writer.Write(SafeTcpLinkUtils.convertLongTo4Byte(seqno));
@@ -603,8 +603,8 @@ namespace com.calvidor.safe.tcplink.api
                 writer.Write(rid);
                 writer.Write(SafeTcpLinkUtils.convertIntTo2Byte(topic.Length));
                 writer.Write(topic);
-                writer.Write((byte)254);
-                writer.Write((byte)254);
+                writer.Write(SafeTcpLinkApi.MSG_TRAILER_BYTE);
+                writer.Write(SafeTcpLinkApi.MSG_TRAILER_BYTE);
                 byte[] wdata = outS.ToArray();
                 mOutStream.Write(outS.ToArray(), 0, wdata.Length);
                 mOutStream.Flush();
