@@ -1503,7 +1503,7 @@ namespace com.calvidor.safe.tcplink.api
 			// check duplicate subscription
 			for(int i = 0; i < topics.Length; i++)
 			{
-				String topic = (String)topics[i];
+				String topic = topics[i];
 				for(int j = 0; j < mSubInfoList.Count; j++)
 				{
 					SubscribeInfo si = mSubInfoList[j];
@@ -1523,7 +1523,7 @@ namespace com.calvidor.safe.tcplink.api
 
 				for(int i = 0; i < topics.Length; i++)
 				{
-					String topic = (String)topics[i];
+					String topic = topics[i];
 					sbuf.writeShortString(topic);
 					if(mApiLogger != null)
 					{
@@ -1535,7 +1535,7 @@ namespace com.calvidor.safe.tcplink.api
 				sendSyncRequest(NOF_DELEGATE_SACLET_ID, false, false, sbuf.getByteArray(), 30);
 				for(int i = 0; i < topics.Length; i++)
 				{
-					String topic = (String)topics[i];
+					String topic = topics[i];
 					SubscribeInfo subInfo = new SubscribeInfo(rid, topic);
 					mSubInfoList.Add(subInfo);
 				}
@@ -1621,7 +1621,7 @@ namespace com.calvidor.safe.tcplink.api
 			// check existing subscription
 			for(int i = 0; i < topics.Length; i++)
 			{
-				String topic = (String)topics[i];
+				String topic = topics[i];
 				bool found = false;
 				for(int j = 0; j < mSubInfoList.Count; j++)
 				{
@@ -1647,7 +1647,7 @@ namespace com.calvidor.safe.tcplink.api
 				sbuf.writeInt(topics.Length);
 				for(int i = 0; i < topics.Length; i++)
 				{
-					String topic = (String)topics[i];
+					String topic = topics[i];
 					sbuf.writeShortString(topic);
 					if(mApiLogger != null)
 					{
@@ -1681,7 +1681,7 @@ namespace com.calvidor.safe.tcplink.api
 			// check existing subscription
 			for(int i = 0; i < rids.Length; i++)
 			{
-				String rid = (String)rids[i];
+				String rid = rids[i];
 				bool found = false;
 				for(int j = 0; j < mSubInfoList.Count; j++)
 				{
@@ -1707,7 +1707,7 @@ namespace com.calvidor.safe.tcplink.api
 				sbuf.writeInt(rids.Length);
 				for(int i = 0; i < rids.Length; i++)
 				{
-					String rid = (String)rids[i];
+					String rid = rids[i];
 					sbuf.writeShortString(rid);
 					if(mApiLogger != null)
 					{

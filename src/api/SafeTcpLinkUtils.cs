@@ -56,7 +56,7 @@ namespace com.calvidor.safe.tcplink.api
             for (int i = 0; i < 8; i++)
             {
                 high <<= 8;
-                high ^= (Int64)(num[i] & 0xff);
+                high ^= num[i] & 0xff;
             }
             return high;
         }

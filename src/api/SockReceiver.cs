@@ -110,7 +110,7 @@ namespace com.calvidor.safe.tcplink.api {
 
                     byte[] bMsgType = new byte[SafeTcpLinkApi.MSG_TYPE_LEN];
                     recvMsgFromSock(bMsgType);
-                    int nMsgType = (int) bMsgType[0];
+                    int nMsgType = bMsgType[0];
 
                     byte[] bSeqno = new byte[SafeTcpLinkApi.MSG_SEQNO_LEN];
                     recvMsgFromSock(bSeqno);
@@ -258,13 +258,13 @@ namespace com.calvidor.safe.tcplink.api {
                             recvMsgFromSock(bMsgIdNumber);
 
                             recvMsgFromSock(bFlags);
-                            int nPriority = (int)(bFlags[0]);
+                            int nPriority = bFlags[0];
 
                             byte[] bTtl = new byte[SafeTcpLinkApi.MSG_QMSG_TTL_LEN];
                             recvMsgFromSock(bTtl);
 
                             recvMsgFromSock(bFlags);
-                            int nAckMode = (int)(bFlags[0]);
+                            int nAckMode = bFlags[0];
 
                             recvMsgFromSock(bFlags);
                             bool bRedeliveryFlag = (bFlags[0] == 1);
@@ -471,9 +471,9 @@ namespace com.calvidor.safe.tcplink.api {
                                 }
                             } 
                             if (sTopic.Contains(";")) {
-                                string[] topicArray = sTopic.Split(Convert.ToChar(";"));
+                                string[] topicArray = sTopic.Split(';');
                                 for (int cnt = 0; cnt < topicArray.Length; cnt++) {
-                                    NofMsgVo oNofMsg = new NofMsgVo(Encoding.ASCII.GetString(bRid), topicArray[cnt], bMsg);
+                                    NofMsgVo oNofMsg = new NofMsgVo(sRid, topicArray[cnt], bMsg);
                                     oNofMsg.setSeqno(nSeqno);
                                     if (mApiLogger != null) {
                                         StringBuilder msg1 = new StringBuilder("Bulk push message received: topic=").Append(oNofMsg.getTopic());
@@ -560,10 +560,10 @@ namespace com.calvidor.safe.tcplink.api {
                                 }
                             }
 
-                            RRMsgVo oAsyncRRMsg = new RRMsgVo(nMsgType, nSeqno, sRrRid, bCompressed, bEncrypted, bCompleteMessage, (long)bMsg.Length, bMsg);
+                            RRMsgVo oAsyncRRMsg = new RRMsgVo(nMsgType, nSeqno, sRrRid, bCompressed, bEncrypted, bCompleteMessage, bMsg.Length, bMsg);
                             //Decompress
                             if (bCompressed) {
-                                long nMsgLenOld = (long) bMsg.Length;
+                                long nMsgLenOld = bMsg.Length;
                                 try {
                                     oAsyncRRMsg.decompressMessage();
                                 } catch (Exception e) {

@@ -568,7 +568,7 @@ namespace com.calvidor.safe.tcplink.api
                 writer.Write(SafeTcpLinkApi.MSG_TRAILER_BYTE);
                 writer.Write(SafeTcpLinkApi.MSG_TRAILER_BYTE);
                 byte[] wdata = outS.ToArray();
-                mOutStream.Write(outS.ToArray(), 0, wdata.Length);
+                mOutStream.Write(wdata, 0, wdata.Length);
                 mOutStream.Flush();
             }
             finally
@@ -606,7 +606,7 @@ namespace com.calvidor.safe.tcplink.api
                 writer.Write(SafeTcpLinkApi.MSG_TRAILER_BYTE);
                 writer.Write(SafeTcpLinkApi.MSG_TRAILER_BYTE);
                 byte[] wdata = outS.ToArray();
-                mOutStream.Write(outS.ToArray(), 0, wdata.Length);
+                mOutStream.Write(wdata, 0, wdata.Length);
                 mOutStream.Flush();
             }
             finally

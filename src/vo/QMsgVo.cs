@@ -217,7 +217,7 @@ namespace com.calvidor.safe.tcplink.vo
         {
             int tmpLen = mMsg.Length + msg.Length;
             byte[] tmpMsg = new byte[tmpLen];
-            Array.Copy(mMsg, 0, tmpMsg, 0, mMsg.Length); ;
+            Array.Copy(mMsg, 0, tmpMsg, 0, mMsg.Length);
             Array.Copy(msg, 0, tmpMsg, mMsg.Length, msg.Length);
             mMsg = tmpMsg;
         }

@@ -44,7 +44,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			// Example: Length 10 and Position 7 leave 3, so a requested len of 50 returns only 3
 			// bytes.
 			long remaining = reader.BaseStream.Length - reader.BaseStream.Position;
-			return reader.ReadBytes((int) Math.Min((long) len, Math.Max(0L, remaining)));
+			return reader.ReadBytes((int) Math.Min(len, Math.Max(0L, remaining)));
 		}
 		
 		
@@ -56,7 +56,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			{
 				throw new System.IO.IOException("SacInputBuffer already closed.");
 			}
-			int b = (int) mBinReader.ReadByte();
+			int b = mBinReader.ReadByte();
 			if (b != BUF_T_BOOLEAN)
 				throw new System.IO.IOException("Inconsistent data type read: type=" + BUF_TYPE_DESCRIPTION[b]);
 			return mBinReader.ReadBoolean();
@@ -70,7 +70,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			{
 				throw new System.IO.IOException("SacInputBuffer already closed.");
 			}
-			int b = (int) mBinReader.ReadByte();
+			int b = mBinReader.ReadByte();
 			if (b != BUF_T_BYTE)
 				throw new System.IO.IOException("Inconsistent data type read: type=" + BUF_TYPE_DESCRIPTION[b]);
 			return mBinReader.ReadByte();
@@ -91,7 +91,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			{
 				throw new System.IO.IOException("SacInputBuffer already closed.");
 			}
-			int b = (int) mBinReader.ReadByte();
+			int b = mBinReader.ReadByte();
 			if (b != BUF_T_DOUBLE)
 				throw new System.IO.IOException("Inconsistent data type read: type=" + BUF_TYPE_DESCRIPTION[b]);
 			byte[] c = mBinReader.ReadBytes(8);
@@ -106,7 +106,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			{
 				throw new System.IO.IOException("SacInputBuffer already closed.");
 			}
-			int b = (int) mBinReader.ReadByte();
+			int b = mBinReader.ReadByte();
 			if (b != BUF_T_FLOAT)
 				throw new System.IO.IOException("Inconsistent data type read: type=" + BUF_TYPE_DESCRIPTION[b]);
 			byte[] c = mBinReader.ReadBytes(4);
@@ -121,7 +121,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			{
 				throw new System.IO.IOException("SacInputBuffer already closed.");
 			}
-			int b = (int) mBinReader.ReadByte();
+			int b = mBinReader.ReadByte();
 			if (b != BUF_T_SHORT)
 				throw new System.IO.IOException("Inconsistent data type read: type=" + BUF_TYPE_DESCRIPTION[b]);
 			byte[] c = mBinReader.ReadBytes(2);
@@ -136,7 +136,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			{
 				throw new System.IO.IOException("SacInputBuffer already closed.");
 			}
-			int b = (int) mBinReader.ReadByte();
+			int b = mBinReader.ReadByte();
 			if (b != BUF_T_INT)
 				throw new System.IO.IOException("Inconsistent data type read: type=" + BUF_TYPE_DESCRIPTION[b]);
 			byte[] c = mBinReader.ReadBytes(4);
@@ -151,7 +151,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			{
 				throw new System.IO.IOException("SacInputBuffer already closed.");
 			}
-			int b = (int) mBinReader.ReadByte();
+			int b = mBinReader.ReadByte();
 			if (b != BUF_T_LONG)
 				throw new System.IO.IOException("Inconsistent data type read: type=" + BUF_TYPE_DESCRIPTION[b]);
 			byte[] c = mBinReader.ReadBytes(8);
@@ -221,13 +221,13 @@ namespace com.calvidor.safe.tcplink.api.buf
 				throw new System.IO.IOException("SacInputBuffer already closed.");
 			}
             
-			int b = (int) mBinReader.ReadByte();
+			int b = mBinReader.ReadByte();
 			if (b != BUF_T_SHORTSTRING)
 				throw new System.IO.IOException("Inconsistent data type read: type=" + BUF_TYPE_DESCRIPTION[b]);
             
 			// A length byte of 255 marks a null string and 0 an empty one, matching
 			// writeShortString.
-			int l = (int) mBinReader.ReadByte();
+			int l = mBinReader.ReadByte();
 			if (l == 255)
 				return null;
 			if (l == 0)
@@ -244,7 +244,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			{
 				throw new System.IO.IOException("SacInputBuffer already closed.");
 			}   
-			int b = (int) mBinReader.ReadByte();
+			int b = mBinReader.ReadByte();
 			if (b != BUF_T_STRING)
 				throw new System.IO.IOException("Inconsistent data type read: type=" + BUF_TYPE_DESCRIPTION[b]);
             
@@ -253,7 +253,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			// A two-byte length of -1 marks null, as written by writeString.
 			if (l == -1)
 			{
-				return (string) null;
+				return null;
 			}
 			if (l == 0)
 				return "";
@@ -269,7 +269,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			{
 				throw new System.IO.IOException("SacInputBuffer already closed.");
 			}
-			int b = (int) mBinReader.ReadByte();
+			int b = mBinReader.ReadByte();
 			if (b != BUF_T_LONGSTRING)
 				throw new System.IO.IOException("Inconsistent data type read: type=" + BUF_TYPE_DESCRIPTION[b]);
             
@@ -277,7 +277,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			int l = (int) SafeTcpLinkUtils.convert4ByteToLong(c1);
 			if (l == -1)
 			{
-				return (string) null;
+				return null;
 			}
 			if (l == 0)
 				return "";
@@ -298,14 +298,14 @@ namespace com.calvidor.safe.tcplink.api.buf
 			{
 				throw new System.IO.IOException("SacInputBuffer already closed.");
 			}
-			int b = (int) mBinReader.ReadByte();
+			int b = mBinReader.ReadByte();
 			if (b != BUF_T_SHORTSTRING && b != BUF_T_STRING && b != BUF_T_LONGSTRING)
 				throw new System.IO.IOException("Inconsistent data type read: type=" + BUF_TYPE_DESCRIPTION[b]);
 			
 			int l = 0;
 			if (b == BUF_T_SHORTSTRING)
 			{
-				l = (int) mBinReader.ReadByte();
+				l = mBinReader.ReadByte();
 				// Only the short form uses 255 for null; the other forms use -1 below.
 				if (l == 255)
 					return null;
@@ -340,7 +340,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			{
 				throw new System.IO.IOException("SacInputBuffer already closed.");
 			}
-			int b = (int) mBinReader.ReadByte();
+			int b = mBinReader.ReadByte();
 			if (b != BUF_T_BYTES && b != BUF_T_LONGBYTES)
 				throw new System.IO.IOException("Inconsistent data type read: type=" + BUF_TYPE_DESCRIPTION[b]);
             
@@ -393,7 +393,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 						{
 							sb.Append(" ");
 						}
-						type = (int) bcr.ReadByte();
+						type = bcr.ReadByte();
 						// Each value prints as [type:value], separated by single spaces.
 						sb.Append('[').Append(BUF_TYPE_DESCRIPTION[type]).Append(':');
 						
@@ -439,7 +439,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 								break;
 							
 							case BUF_T_SHORTSTRING: 
-								i1 = (int) bcr.ReadByte();
+								i1 = bcr.ReadByte();
 								if (i1 == 0)
 								{
 									sb.Append("");

@@ -33,7 +33,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			{
 				throw new System.IO.IOException("SacOutputBuffer already closed.");
 			}
-			mBinWriter.Write((byte) BUF_T_BOOLEAN);
+			mBinWriter.Write(BUF_T_BOOLEAN);
 			mBinWriter.Write(v);
 		}
 		
@@ -49,7 +49,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			{
 				throw new System.IO.IOException("SacOutputBuffer already closed.");
 			}
-			mBinWriter.Write((byte) BUF_T_BYTE);
+			mBinWriter.Write(BUF_T_BYTE);
 			mBinWriter.Write((byte) v);
 		}
 		
@@ -69,7 +69,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			{
 				throw new System.IO.IOException("SacOutputBuffer already closed.");
 			}
-			mBinWriter.Write((byte) BUF_T_DOUBLE);
+			mBinWriter.Write(BUF_T_DOUBLE);
 			mBinWriter.Write(SafeTcpLinkUtils.convertDoubleTo8Byte(v));
 		}
 		
@@ -81,7 +81,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			{
 				throw new System.IO.IOException("SacOutputBuffer already closed.");
 			}
-			mBinWriter.Write((byte) BUF_T_FLOAT);
+			mBinWriter.Write(BUF_T_FLOAT);
 			mBinWriter.Write(SafeTcpLinkUtils.convertFloatTo4Byte(f));
 		}
 		
@@ -93,7 +93,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			{
 				throw new System.IO.IOException("SacOutputBuffer already closed.");
 			}
-			mBinWriter.Write((byte) BUF_T_SHORT);
+			mBinWriter.Write(BUF_T_SHORT);
 			mBinWriter.Write(SafeTcpLinkUtils.convertIntTo2Byte(v));
 		}
 		
@@ -105,7 +105,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			{
 				throw new System.IO.IOException("SacOutputBuffer already closed.");
 			}
-			mBinWriter.Write((byte) BUF_T_INT);
+			mBinWriter.Write(BUF_T_INT);
 			mBinWriter.Write(SafeTcpLinkUtils.convertLongTo4Byte(v));
 		}
 		
@@ -116,7 +116,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			{
 				throw new System.IO.IOException("SacOutputBuffer already closed.");
 			}
-			mBinWriter.Write((byte) BUF_T_LONG);
+			mBinWriter.Write(BUF_T_LONG);
 			mBinWriter.Write(SafeTcpLinkUtils.convertLongTo8Byte(v));
 		}
 		
@@ -149,7 +149,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			{
 				throw new System.IO.IOException("SacOutputBuffer already closed.");
 			}
-			mBinWriter.Write((byte) BUF_T_SHORTSTRING);
+			mBinWriter.Write(BUF_T_SHORTSTRING);
 			if (v == null)
 			{
 				// 255 is the null marker, which is why lengths stop at 127.
@@ -179,7 +179,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			{
 				throw new System.IO.IOException("SacOutputBuffer already closed.");
 			}
-			mBinWriter.Write((byte) BUF_T_STRING);
+			mBinWriter.Write(BUF_T_STRING);
 			if (v == null)
 			{
 				// -1 in the two-byte length marks null, matching readString.
@@ -213,7 +213,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			{
 				throw new System.IO.IOException("SacOutputBuffer already closed.");
 			}
-			mBinWriter.Write((byte) BUF_T_LONGSTRING);
+			mBinWriter.Write(BUF_T_LONGSTRING);
 			if (v == null)
 			{
 				byte[] ba = SafeTcpLinkUtils.convertLongTo4Byte(-1L);
@@ -252,12 +252,12 @@ namespace com.calvidor.safe.tcplink.api.buf
 			// Null and empty always use the short form, with markers 255 and 0.
 			if (v == null)
 			{
-				mBinWriter.Write((byte) BUF_T_SHORTSTRING);
+				mBinWriter.Write(BUF_T_SHORTSTRING);
 				mBinWriter.Write((byte) 255);
 			}
 			else if (v.Length == 0)
 			{
-				mBinWriter.Write((byte) BUF_T_SHORTSTRING);
+				mBinWriter.Write(BUF_T_SHORTSTRING);
 				mBinWriter.Write((byte) 0);
 			}
 			else
@@ -266,17 +266,17 @@ namespace com.calvidor.safe.tcplink.api.buf
 				var ll = ba.Length;
 				if (ll < 127)
 				{
-					mBinWriter.Write((byte) BUF_T_SHORTSTRING);
+					mBinWriter.Write(BUF_T_SHORTSTRING);
 					mBinWriter.Write((byte) ll);
 				}
 				else if (ll < 32767)
 				{
-					mBinWriter.Write((byte) BUF_T_STRING);
+					mBinWriter.Write(BUF_T_STRING);
 					mBinWriter.Write(SafeTcpLinkUtils.convertIntTo2Byte(ll));
 				}
 				else
 				{
-					mBinWriter.Write((byte) BUF_T_LONGSTRING);
+					mBinWriter.Write(BUF_T_LONGSTRING);
 					mBinWriter.Write(SafeTcpLinkUtils.convertLongTo4Byte(ll));
 				}
 				mBinWriter.Write(ba);
@@ -294,11 +294,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 				throw new System.IO.IOException("SacOutputBuffer already closed.");
 			}
             
-			byte[] b = null;
-            
-			b = mMemStream.ToArray();
-            
-			return b;
+			return mMemStream.ToArray();
 		}
 		
 		public int size()
@@ -324,7 +320,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			if (b == null)
 			{
 				byte[] ba1 = SafeTcpLinkUtils.convertIntTo2Byte(-1);
-				mBinWriter.Write((byte) BUF_T_BYTES);
+				mBinWriter.Write(BUF_T_BYTES);
 				mBinWriter.Write(ba1);
 			}
 			else
@@ -332,12 +328,12 @@ namespace com.calvidor.safe.tcplink.api.buf
 				var ll = b.Length;
 				if (ll > 32767)
 				{
-					mBinWriter.Write((byte) BUF_T_LONGBYTES);
+					mBinWriter.Write(BUF_T_LONGBYTES);
 					mBinWriter.Write(SafeTcpLinkUtils.convertLongTo4Byte(ll));
 				}
 				else
 				{
-					mBinWriter.Write((byte) BUF_T_BYTES);
+					mBinWriter.Write(BUF_T_BYTES);
 					mBinWriter.Write(SafeTcpLinkUtils.convertIntTo2Byte(ll));
 				}
 				mBinWriter.Write(b);
@@ -374,7 +370,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 						{
 							sb.Append(" ");
 						}
-						type = (int) bcr.ReadByte();
+						type = bcr.ReadByte();
 						sb.Append('[').Append(BUF_TYPE_DESCRIPTION[type]).Append(':');
 						switch (type)
 						{	
@@ -418,7 +414,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 								break;
 							
 							case BUF_T_SHORTSTRING: 
-								i1 = (int) bcr.ReadByte();
+								i1 = bcr.ReadByte();
 								if (i1 == 0)
 								{
 									sb.Append("");
