@@ -6,7 +6,7 @@ using com.calvidor.safe.tcplink.vo;
 namespace com.calvidor.safe.tcplink.api
 {
     /// <summary>
-    /// Async Message Handler for Subscribe, Unsubscribe
+    /// Async Message Handler for messages the server sends without a request
     /// </summary>
     class AsyncMsgHandler
     {

@@ -20,7 +20,7 @@ namespace com.calvidor.safe.tcplink.api
 		/* length of encryption key */
 		private const int KEY_LENGTH = 16;
 		
-		/// <summary> Encrypt the given data using the given key, using AES symmetric algorithm </summary>
+		/// <summary> Encrypt the given data with the AES symmetric algorithm, using AES_KEY_ARY and not the given key </summary>
 		public static byte[] encrypt(byte[] key, byte[] data)
 		{
 			RijndaelManaged RMCrypto = new RijndaelManaged();
@@ -34,7 +34,7 @@ namespace com.calvidor.safe.tcplink.api
 			return encryptor.TransformFinalBlock(data, 0, data.Length);
 		}
 
-		/// <summary> Decrypt the given data using the given key </summary>
+		/// <summary> Decrypt the given data, using AES_KEY_ARY and not the given key </summary>
 		public static byte[] decrypt(byte[] key, byte[] data)
 		{
 			RijndaelManaged RMCrypto = new RijndaelManaged();

@@ -11,7 +11,7 @@ namespace com.calvidor.safe.tcplink.api
 	/// response based on a message sequence number (seqno).
 	/// 
 	/// The RRMsgQ class is a queuing mechanism allowing clients to wait for 
-	/// a response message on a partricular message queue matching the sequence 
+	/// a response message on a particular message queue matching the sequence 
 	/// number of the request message, blocking the client thread until such a 
 	/// response message arrives on the RRMsgQ, or a timeout occurs.
 	/// </summary>

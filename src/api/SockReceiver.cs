@@ -7,7 +7,7 @@ namespace com.calvidor.safe.tcplink.api {
     using com.calvidor.safe.tcplink.vo;
 
     /// <summary>
-    /// Thread to receives incominng messages from SafeTcpLink server from raw socket.
+    /// Thread to receive incoming messages from SafeTcpLink server from raw socket.
     /// </summary>
     internal class SockReceiver {
 
@@ -37,7 +37,7 @@ namespace com.calvidor.safe.tcplink.api {
         private ExceptionListener mExceptionListener = null;
 
         /// <summary>
-        /// Map containing incomplete message infomation.
+        /// Map containing incomplete message information.
         /// (Seqno, IncompleteMsgInfo)
         /// </summary>
         private Hashtable mIncompleteMsgMap = new Hashtable();
@@ -53,7 +53,7 @@ namespace com.calvidor.safe.tcplink.api {
         private InnerMsgQ<NofMsgVo> mPushMsgQ = null;
 
         /// <summary>
-        /// Map containing incomplete NOF message infomation.
+        /// Map containing incomplete NOF message information.
         /// (Seqno, IncompleteMsgInfo)
         /// </summary>
         private Hashtable mIncompletePushMsgMap = new Hashtable();
@@ -580,7 +580,7 @@ namespace com.calvidor.safe.tcplink.api {
                                 }
                             }
 
-                            // decrypt messge if required
+                            // decrypt message if required
                             if (bEncrypted) {
                                 long nMsgLenOld = oAsyncRRMsg.getMsgTotalLen();
                                 try {

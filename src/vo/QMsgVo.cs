@@ -69,7 +69,7 @@ namespace com.calvidor.safe.tcplink.vo
             mMsgProperty = prop;
         }
 
-        // used fro 5.3.0 compatible
+        // used for 5.3.0 compatibility
         public QMsgVo(Int64 seqno, System.String qname, System.Int64 msgid, Int32 priority, Int32 ttl, Int32 mode,
             Boolean redelivered, Boolean compression, Boolean encryption, Boolean eom, Int64 total_len,
             byte[] msg)
@@ -89,7 +89,7 @@ namespace com.calvidor.safe.tcplink.vo
             mRedeliveryFlag = redelivered;
         }
 
-        // used fro 5.2.4 compatible
+        // used for 5.2.4 compatibility
         public QMsgVo(Int64 seqno, System.String qname, System.Int64 msgid, Int32 priority, Int32 ttl, Int32 mode,
             Boolean compression, Boolean encryption, Boolean eom, Int64 total_len,
             byte[] msg)
@@ -247,7 +247,7 @@ namespace com.calvidor.safe.tcplink.vo
         }
     
         /// <summary>
-        /// Decrypt before decompressing when both flags are set, reversing the order used when
+        /// Decrypt after decompressing when both flags are set, reversing the order used when
         /// sending.
         /// </summary>
         public void decryptMessage(byte[] key)

@@ -8,13 +8,13 @@ namespace com.calvidor.safe.tcplink.vo
     /// </summary>
     class RRMsgVo : MsgBaseVo, Message
     {
-        /// <summary>
-        /// Request or reply payload, which may arrive in parts that are joined with appendMessage.
-        /// </summary>
         private Boolean mCompressionFlag = false;
         private Boolean mEncryptionFlag = false;
         private Boolean mEOM = false;
         private Int64 mMsgTotalLen = 0;
+        /// <summary>
+        /// Request or reply payload, which may arrive in parts that are joined with appendMessage.
+        /// </summary>
         private byte[] mMsg = null;
         private String mSacletId = null;
         /// <summary>
@@ -143,7 +143,7 @@ namespace com.calvidor.safe.tcplink.vo
         }
 
         /// <summary>
-        /// Callers must call compress before encrypt when sending, so the length kept is the one on
+        /// Callers must call encrypt before compress when sending, so the length kept is the one on
         /// the wire.
         /// </summary>
         public void encryptMessage(byte[] key)
