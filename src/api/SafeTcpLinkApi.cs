@@ -28,7 +28,7 @@ namespace com.calvidor.safe.tcplink.api
 		private object mMethodLockObj = new object();
 		private SockSender mSockSender = null;
 		private SockReceiver mSockReceiver = null;
-		private long mSockTimeStamp = DateTime.Now.Ticks / 10000;
+		private long mSockTimeStamp = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 		private int mHbIntervalSecs = ALIVE_CHECK_INTERVAL_SEC;
 		private int mHbIntervalMsecs = ALIVE_CHECK_INTERVAL_SEC * 1000;
 		private int mHbRetryCount = ALIVE_CHECK_COUNT;
@@ -191,11 +191,11 @@ namespace com.calvidor.safe.tcplink.api
 
 		internal void updateTimeStamp()
 		{
-			mSockTimeStamp = DateTime.Now.Ticks / 10000;
+			mSockTimeStamp = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 		}
 		internal bool isIdleTimeout()
 		{
-			long t = DateTime.Now.Ticks / 10000;
+			long t = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 
 			if((t - mSockTimeStamp) < mHbIntervalMsecs)
 				return false;

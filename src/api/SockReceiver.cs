@@ -145,11 +145,11 @@ namespace com.calvidor.safe.tcplink.api {
                             break;
 
                         case SafeTcpLinkApi.MSG_TYPE_NACK_EXT:
-                            byte[] bErrCode23 = new byte[SafeTcpLinkApi.MSG_REASON_CODE_EXT_LEN];
-                            recvMsgFromSock(bErrCode23);
-                            int nErrCode23 = (int) SafeTcpLinkUtils.convert4ByteToLong(bErrCode23);
-                            NakRespMsgVo oNakResp23 = new NakRespMsgVo(SafeTcpLinkApi.MSG_TYPE_NACK, nSeqno, nErrCode23);
-                            mRRMsgRecvQ.putRRMsg(nSeqno, oNakResp23);
+                            byte[] bExtErrCode = new byte[SafeTcpLinkApi.MSG_REASON_CODE_EXT_LEN];
+                            recvMsgFromSock(bExtErrCode);
+                            int nExtErrCode = (int) SafeTcpLinkUtils.convert4ByteToLong(bExtErrCode);
+                            NakRespMsgVo oExtNakResp = new NakRespMsgVo(SafeTcpLinkApi.MSG_TYPE_NACK, nSeqno, nExtErrCode);
+                            mRRMsgRecvQ.putRRMsg(nSeqno, oExtNakResp);
                             break;
                         
                         // RR response
@@ -161,9 +161,9 @@ namespace com.calvidor.safe.tcplink.api {
                             recvMsgFromSock(bFlags);
                             bCompleteMessage = (bFlags[0] == 1);
 
-                            byte[] lenBuf10 = new byte[SafeTcpLinkApi.MSG_RR_MSG_LEN_LEN];
-                            recvMsgFromSock(lenBuf10);
-                            long nMsgLen = SafeTcpLinkUtils.convert4ByteToLong(lenBuf10);
+                            byte[] bRRMsgLen = new byte[SafeTcpLinkApi.MSG_RR_MSG_LEN_LEN];
+                            recvMsgFromSock(bRRMsgLen);
+                            long nMsgLen = SafeTcpLinkUtils.convert4ByteToLong(bRRMsgLen);
                     
                             nMaxMsgLen = nFrameLen - SafeTcpLinkApi.MSG_SYNC_RESP_BASE_LEN;
                             bMsg = new byte[nMaxMsgLen];
@@ -283,9 +283,9 @@ namespace com.calvidor.safe.tcplink.api {
                                 nMaxMsgLen = nFrameLen - SafeTcpLinkApi.MSG_QMSG_BASE_LEN;
                             }
 
-                            byte[] bqLenBuf = new byte[SafeTcpLinkApi.MSG_QMSG_LEN_LEN];
-                            recvMsgFromSock(bqLenBuf);
-                            long nqMsgLen = SafeTcpLinkUtils.convert4ByteToLong(bqLenBuf);
+                            byte[] bQMsgLen = new byte[SafeTcpLinkApi.MSG_QMSG_LEN_LEN];
+                            recvMsgFromSock(bQMsgLen);
+                            long nqMsgLen = SafeTcpLinkUtils.convert4ByteToLong(bQMsgLen);
 
                             byte[] bqMsg = new byte[nMaxMsgLen];
                             recvMsgFromSock(bqMsg);

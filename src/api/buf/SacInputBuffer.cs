@@ -376,8 +376,8 @@ namespace com.calvidor.safe.tcplink.api.buf
 				return "";
             
 			System.Text.StringBuilder sb = new System.Text.StringBuilder();
-			System.IO.MemoryStream fis = new System.IO.MemoryStream(this.mDataBuf);
-			System.IO.BinaryReader bcr = new System.IO.BinaryReader(fis);
+			System.IO.MemoryStream dumpStream = new System.IO.MemoryStream(this.mDataBuf);
+			System.IO.BinaryReader bcr = new System.IO.BinaryReader(dumpStream);
 
 			int type = -1;
 			int c = 1;
@@ -424,18 +424,18 @@ namespace com.calvidor.safe.tcplink.api.buf
 								break;
 							
 							case BUF_T_SHORT: 
-                                byte[] bal = bcr.ReadBytes(2);
-								sb.Append(SafeTcpLinkUtils.convert2ByteToInt(bal));
+                                byte[] baShort = bcr.ReadBytes(2);
+								sb.Append(SafeTcpLinkUtils.convert2ByteToInt(baShort));
 								break;
 							
 							case BUF_T_INT: 
-                                 byte[] bal4 = bcr.ReadBytes(4);
-								 sb.Append((int) SafeTcpLinkUtils.convert4ByteToLong(bal4));
+                                 byte[] baInt = bcr.ReadBytes(4);
+								 sb.Append((int) SafeTcpLinkUtils.convert4ByteToLong(baInt));
 								break;
 							
 							case BUF_T_LONG: 
-                                byte[] bal8 = bcr.ReadBytes(8);
-								sb.Append(SafeTcpLinkUtils.convert8ByteToLong(bal8));
+                                byte[] baLong = bcr.ReadBytes(8);
+								sb.Append(SafeTcpLinkUtils.convert8ByteToLong(baLong));
 								break;
 							
 							case BUF_T_SHORTSTRING: 
@@ -458,8 +458,8 @@ namespace com.calvidor.safe.tcplink.api.buf
 							case BUF_T_STRING: 
 							// Byte blocks share the string path and are shown as UTF-8 text.
 							case BUF_T_BYTES: 
-								byte[] ba32 = bcr.ReadBytes(2);
-								i1 = (short) SafeTcpLinkUtils.convert2ByteToInt(ba32);
+								byte[] baLen2 = bcr.ReadBytes(2);
+								i1 = (short) SafeTcpLinkUtils.convert2ByteToInt(baLen2);
 								if (i1 == 0)
 								{
 									sb.Append("");
@@ -515,7 +515,7 @@ namespace com.calvidor.safe.tcplink.api.buf
 			{
 				try
 				{
-					fis.Close();
+					dumpStream.Close();
 					bcr.Close();
 				}
 				catch (System.IO.IOException)
