@@ -287,7 +287,7 @@ namespace com.calvidor.safe.tcplink.api
 
 			byte[] idAry = System.Text.Encoding.ASCII.GetBytes(id);
 			byte[] pwAry = System.Text.Encoding.ASCII.GetBytes(passwd);
-			byte[] buf = new byte[MSG_SYNC_REQ_BASE_LEN + idAry.Length + pwAry.Length];
+			byte[] buf = new byte[MSG_USER_ID_LEN_LEN + idAry.Length + MSG_USER_PASSWORD_LEN_LEN + pwAry.Length + MSG_SYMKEY_LEN];
 			for (int i=0; i<buf.Length; i++)
 			{
 				buf[i] = (byte)' ';
